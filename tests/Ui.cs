@@ -2,9 +2,6 @@ using System;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using Xunit;
-
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MelneNo.Tests
 {
