@@ -63,6 +63,27 @@ namespace MelneNo
                     Show_Panel(panel_Search_Product, 60);
                     Circle(true);
                     break;
+                case "SW Update?":
+                    Zoom_MainForm(true);
+                    label_SW_Program_Version.Text = "V" + Global.SW_Program.Version;
+                    label_SW_Program_date.Text = "(" + Global.SW_Program.date + ")";
+                    label_SW_Server_Version.Text = "Firmware Manager V" + Global.SW_Server.Version;
+                    label_SW_Server_date.Text = "(" + Global.SW_Server.date + ")";
+                    Show_Panel(panel_sw_update, 40);
+                    break;
+                case "SW Update":
+                    Zoom_MainForm(true);
+                    label_Tool_Update_Msg.Text = "Downloading V" + Global.SW_Server.Version + " ...";
+                    label_Tool_Update_Msg.Visible = true;
+                    progBarPlus_Tool_Update.Max = 100;
+                    progBarPlus_Tool_Update.Value = 0;
+                    Show_Panel(panel_Tool_Update, 30);
+                    break;
+                case "SW Update Fail":
+                    Zoom_MainForm(true);
+                    label_sw_update_fail_Msg.Text = "The firmware manager could not be updated.";
+                    Show_Panel(panel_sw_update_fail, 40);
+                    break;
             }
         }
 

@@ -1,6 +1,9 @@
 using System;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -11,9 +14,87 @@ namespace MelneNo
     {
         private void bw_USB_DoWork(object sender, DoWorkEventArgs e) { e.Result = false; }
         private void bw_USB_ProgressChanged(object sender, ProgressChangedEventArgs e) { }
-        private void bw_Upgrade_SW_DoWork(object sender, DoWorkEventArgs e) { }
-        private void bw_Upgrade_SW_ProgressChanged(object sender, ProgressChangedEventArgs e) { }
-        private void bw_Upgrade_SW_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) { }
+        /// <summary>
+        /// Downloads the server's program into tmp_file with progress, then swaps it with the running program
+        /// (sources_file, kept aside as tmp_file + ".old") through MoveFileEx. Result is true when the new program
+        /// stands in sources_file.
+        /// </summary>
+        private void bw_Upgrade_SW_DoWork(object sender, DoWorkEventArgs e)
+        {
+            e.Result = false;
+            try
+            {
+                MyWebClient wc = new MyWebClient();
+                string url = string.Format(Global.FOTA_new + Global.ServerFileName.Replace("+", "&"), Global.Product_Name_AP, Global.Product_Name_AP + "_" + Global.SW_Server.Version);
+                if (Global.Eng_debug_flag) Console.WriteLine("Download the update program => " + url);
+                Global.Log += "Download the update program => " + url + Environment.NewLine;
+
+                using (Stream download = wc.OpenRead(url))
+                using (FileStream file = File.Create(tmp_file))
+                {
+                    long total = 0;
+                    long.TryParse(wc.ResponseHeaders[HttpResponseHeader.ContentLength], out total);
+                    byte[] buffer = new byte[8192];
+                    long done = 0;
+                    int n;
+                    while ((n = download.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        file.Write(buffer, 0, n);
+                        done += n;
+                        if (total > 0) bw_Upgrade_SW.ReportProgress((int)(done * 100 / total));
+                    }
+                }
+
+                string old_file = tmp_file + ".old";
+                if (MoveFileEx(sources_file, old_file, MoveFileFlags.MOVEFILE_REPLACE_EXISTING))
+                {
+                    if (MoveFileEx(tmp_file, sources_file, MoveFileFlags.MOVEFILE_REPLACE_EXISTING | MoveFileFlags.MOVEFILE_COPY_ALLOWED))
+                    {
+                        e.Result = true;
+                    }
+                    else
+                    {
+                        // The running program goes back in place, so a failed swap leaves it as it was.
+                        Global.Log += "MoveFileEx Error => [ " + Marshal.GetLastWin32Error() + " ]" + Environment.NewLine;
+                        MoveFileEx(old_file, sources_file, MoveFileFlags.MOVEFILE_REPLACE_EXISTING);
+                    }
+                }
+                else
+                {
+                    Global.Log += "MoveFileEx Error => [ " + Marshal.GetLastWin32Error() + " ]" + Environment.NewLine;
+                }
+            }
+            catch (Exception ex)
+            {
+                if (Global.Eng_debug_flag) Console.WriteLine("Update SW Error => [ " + ex.ToString() + " ]");
+                Global.Log += "Update SW Error => [ " + ex.ToString() + " ]" + Environment.NewLine;
+            }
+        }
+
+        private void bw_Upgrade_SW_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        {
+            progBarPlus_Tool_Update.Value = Math.Min(e.ProgressPercentage, progBarPlus_Tool_Update.Max);
+            progBarPlus_Tool_Update.Refresh();
+        }
+
+        /// <summary>
+        /// The swapped program is started and this one closes; a failure shows panel_sw_update_fail.
+        /// </summary>
+        private void bw_Upgrade_SW_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            if (e.Error == null && e.Result is bool && (bool)e.Result)
+            {
+                Global.Log += "Update SW Result Finish => [ true ]" + Environment.NewLine;
+                Process.Start(new ProcessStartInfo(sources_file) { UseShellExecute = false });
+                comport_close();
+                Close();
+            }
+            else
+            {
+                export_update_log();
+                Load_UI("SW Update Fail", true);
+            }
+        }
         private void bw_Upgrade_MutiDB_DoWork(object sender, DoWorkEventArgs e) { }
         private void bw_Upgrade_MutiDB_ProgressChanged(object sender, ProgressChangedEventArgs e) { }
         private void bw_Upgrade_MutiDB_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) { }
@@ -24,9 +105,28 @@ namespace MelneNo
         private void Upgrade_DB() { }
         private void Upgrade_MutiDB() { }
         private void Upgrade_EEPROM() { }
-        private void button_SWUpdate_OK_Click(object sender, EventArgs e) { }
-        private void button_SWUpdate_Cancel_Click(object sender, EventArgs e) { }
-        private void button_SW_Update_Fail_Click(object sender, EventArgs e) { }
+        private void button_SWUpdate_OK_Click(object sender, EventArgs e)
+        {
+            Load_UI("SW Update", true);
+            if (!bw_Upgrade_SW.IsBusy)
+            {
+                bw_Upgrade_SW.RunWorkerAsync();
+            }
+        }
+
+        /// <summary>
+        /// Cancel on the program-update question, and OK on its failure: the lamp search goes on.
+        /// </summary>
+        private void button_SWUpdate_Cancel_Click(object sender, EventArgs e)
+        {
+            Global.Search_Product_Count = 1;
+            Search_Product();
+        }
+
+        private void button_SW_Update_Fail_Click(object sender, EventArgs e)
+        {
+            button_SWUpdate_Cancel_Click(sender, e);
+        }
         private void button_fw_Update_Fail_Click(object sender, EventArgs e) { }
         private void button_UpdateComplete_Click(object sender, EventArgs e) { }
         private void button_2_Click(object sender, EventArgs e) { }

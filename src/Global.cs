@@ -60,10 +60,11 @@ namespace MelneNo
         public static int _dpi = 100;
         public static string r_systemName = "";
 
-        //伺服器 : the update server's base address, and the program's own check (string.Format fills {0} with "")
+        //伺服器 : the update server's base address; the program's own check and its download ('+' stands for '&')
         public static string FOTA_new = Setting("FOTA", "Server", "");
         public static string Product_Name_AP = "MelneNo";
         public static string ServerAction = "fota?action=sw+name=" + Product_Name_AP;
+        public static string ServerFileName = "fota?action=file+model={0}+file={1}";
         public static bool Internet_flag = false;
         public static SW_Info SW_Program = new SW_Info();
         public static SW_Info SW_Server = new SW_Info();

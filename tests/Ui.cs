@@ -39,6 +39,33 @@ namespace MelneNo.Tests
             Call(form, handler, form, EventArgs.Empty);
         }
 
+        /// <summary>Creates and shows the window as Program does (Load, then Shown starts the program check).</summary>
+        public static Form_Main Start()
+        {
+            Global.Search_Product_Count = 1;
+            Form_Main form = new Form_Main();
+            form.Show();
+            return form;
+        }
+
+        public static bool Visible(object form, string control)
+        {
+            return Field<Control>(form, control).Visible;
+        }
+
+        /// <summary>Stops further searches, lets the running workers end, then closes the window.</summary>
+        public static void Close(Form_Main form)
+        {
+            SetField(form, "update_status", true);
+            Pump(delegate
+            {
+                foreach (FieldInfo f in typeof(Form_Main).GetFields(Any))
+                    if (f.FieldType == typeof(System.ComponentModel.BackgroundWorker) && ((System.ComponentModel.BackgroundWorker)f.GetValue(form)).IsBusy) return false;
+                return true;
+            }, 120);
+            form.Dispose();
+        }
+
         /// <summary>Runs the message loop until the condition holds or the seconds are up.</summary>
         public static bool Pump(Func<bool> until, int seconds)
         {
