@@ -238,6 +238,8 @@ namespace MelneNo
                         else
                             sresult = "DB";
                     }
+                    // The entry found for the model fills the product's infor.xml fields.
+                    Load_Product_Infor(_product, xmlelement);
                 }
             }
 

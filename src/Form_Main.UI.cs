@@ -31,7 +31,7 @@ namespace MelneNo
         private void panel_LampMsg_Paint(object sender, PaintEventArgs e)
         {
             // A line between the installed versions and the latest available ones.
-            e.Graphics.DrawLine(Pens.White, 16, 40, ((Control)sender).Width - 16, 40);
+            e.Graphics.DrawLine(Pens.White, 16, 31, ((Control)sender).Width - 16, 31);
         }
 
         /// <summary>
@@ -63,6 +63,25 @@ namespace MelneNo
                     Show_Panel(panel_Search_Product, 60);
                     Circle(true);
                     break;
+                case "Load Product = 0":
+                    Zoom_MainForm(true);
+                    label_Search_1.Text = "No product found.";
+                    label_Search_1.Visible = true;
+                    button_installdriver.Text = "Install driver";
+                    button_installdriver.Visible = true;
+                    Show_Panel(panel_Search_Product, 40);
+                    break;
+                case "Load Product > 1":
+                    Zoom_MainForm(true);
+                    label_Search_1.Text = "More than one product found.";
+                    label_Search_1.Visible = true;
+                    LabelUpdateMessage.Text = "Please connect one lamp only.";
+                    LabelUpdateMessage.Visible = true;
+                    Show_Panel(panel_Search_Product, 50);
+                    break;
+                case "Load Product = 1":
+                    Load_Product_Screen(Global.dictionary_COM[Global.COMportAddress]);
+                    break;
                 case "SW Update?":
                     Zoom_MainForm(true);
                     label_SW_Program_Version.Text = "V" + Global.SW_Program.Version;
@@ -85,6 +104,56 @@ namespace MelneNo
                     Show_Panel(panel_sw_update_fail, 40);
                     break;
             }
+        }
+
+        /// <summary>
+        /// The lamp screen (tall layout): the model's picture, installed and latest versions, and the Update button
+        /// with the new version; up to date: panel_CB_Complete; latest versions unknown (update server out of reach):
+        /// panel_NoConnectInternet.
+        /// </summary>
+        private void Load_Product_Screen(Product product)
+        {
+            Zoom_MainForm(false);
+            Stream picture = Assembly.GetExecutingAssembly().GetManifestResourceStream("MelneNo.Resources.images." + product.Model_Name + ".png");
+            pictureBox_product.Image = picture != null ? new Bitmap(picture) : null;
+            pictureBox_product.Visible = true;
+
+            LabelFirmwareVersion.Text = Version_Text(product.ProductVersion_CB, product.ProductVersion_DB);
+            LabelFirmwaredate.Text = "";
+            LabelFirmwareVersion_new.Text = Version_Text(product.Update_New_Version_CB, product.Update_New_Version_DB);
+            LabelFirmwaredate_new.Text = product.Update_New_date_CB;
+            Show_Panel(panel_LampMsg, 330);
+
+            bool known = product.Update_New_Version_CB != "";
+            bool cb_new = known && versionTodouble(product.Update_New_Version_CB) > versionTodouble(product.ProductVersion_CB);
+            bool db_new = product.Driver_Qty > 0 && product.Update_New_Version_DB != "" && versionTodouble(product.Update_New_Version_DB) > versionTodouble(product.ProductVersion_DB);
+            button_2.Text = "Custom update";
+            button_2.Visible = true;
+            if (!known)
+            {
+                panel_NoConnectInternet.Location = new Point(0, 88);
+                panel_NoConnectInternet.Visible = true;
+            }
+            else if (cb_new || db_new)
+            {
+                button_1.Text = "Update V" + (cb_new ? product.Update_New_Version_CB : product.Update_New_Version_DB).Replace("V", "");
+                button_1.Visible = true;
+            }
+            else
+            {
+                label_Complete_Version.Text = "V" + product.ProductVersion_CB.Replace("V", "");
+                label_Complete_date.Text = product.Update_New_date_CB;
+                panel_CB_Complete.Size = new Size(340, 70);
+                Show_Panel(panel_CB_Complete, 418);
+            }
+        }
+
+        /// <summary>"V2.0" for the controller, "V2.0 / V3.0" with the driver's beside it; "" when unknown.</summary>
+        private static string Version_Text(string cb, string db)
+        {
+            string text = cb == "" ? "" : "V" + cb.Replace("V", "");
+            if (db != "") text += " / V" + db.Replace("V", "");
+            return text;
         }
 
         private void Show_Panel(Control panel, int y)

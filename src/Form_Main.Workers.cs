@@ -1,19 +1,114 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using System.Xml;
 
 namespace MelneNo
 {
     public partial class Form_Main : Form
     {
-        private void bw_USB_DoWork(object sender, DoWorkEventArgs e) { e.Result = false; }
-        private void bw_USB_ProgressChanged(object sender, ProgressChangedEventArgs e) { }
+        /// <summary>
+        /// Probes every port of dictionary_COM and keeps the lamps: their mode, board, versions, serial numbers and
+        /// driver count from the lamp, their infor.xml entry, and the latest versions (from the update server for
+        /// Server models, built into the program for BuildIn ones). Result is true when a lamp is left.
+        /// </summary>
+        private void bw_USB_DoWork(object sender, DoWorkEventArgs e)
+        {
+            cls_universal cu = new cls_universal();
+            XmlDocument document = new XmlDocument();
+            document.Load(Assembly.GetExecutingAssembly().GetManifestResourceStream("MelneNo.Resources.infor.xml"));
+            int baudrate = int.Parse(document.SelectSingleNode("DiCon/Baudate/B").InnerText.Trim());
+
+            foreach (string port in new List<string>(Global.dictionary_COM.Keys))
+            {
+                bw_USB.ReportProgress(0);
+                Global.COMportAddress = port;
+                Check_Product_Mode(0);
+                Product product = Global.dictionary_COM[port];
+                if ((product.ProductMode != "AP" && product.ProductMode != "BT") || product.Model_Board == "" || product.Model_Name == "")
+                {
+                    Global.dictionary_COM.Remove(port);
+                    continue;
+                }
+
+                product.BaudRate_AP = baudrate;
+                if (product.ProductMode == "AP" && product.Model_Board == "CB")
+                {
+                    product.ProductVersion_CB = cu.SendData_Version(port, baudrate, 0);
+                    product.Product_ArraySN_CB = cu.SendData_SN(port, baudrate, 0);
+                    int.TryParse(cu.SendData_DriverQty(port, baudrate), out product.Driver_Qty);
+                    product.Product_ArraySN_DB = new string[product.Driver_Qty];
+                    for (int i = 0; i < product.Driver_Qty; i++)
+                    {
+                        product.Product_ArraySN_DB[i] = cu.SendData_SN(port, baudrate, i + 1);
+                    }
+                    if (product.Driver_Qty > 0)
+                    {
+                        product.ProductVersion_DB = cu.SendData_Version(port, baudrate, 1);
+                        product.ProductVersion_EEPROM = cu.SendData_ReadEEPROM_version(port, baudrate, 1, false);
+                    }
+                }
+
+                if (product.Update_New_menthod == "Server")
+                {
+                    // "CB version:date,DB version:date"
+                    string[] latest = cu.GetFirmwareVersionFromServer(product.ServerAction.Replace("+", "&").Trim()).Split(',');
+                    if (latest.Length > 1)
+                    {
+                        string[] cb = latest[0].Split(':');
+                        string[] db = latest[1].Split(':');
+                        if (cb.Length == 2) { product.Update_New_Version_CB = cb[0].Trim(); product.Update_New_date_CB = cb[1].Trim(); }
+                        if (db.Length == 2) { product.Update_New_Version_DB = db[0].Trim(); product.Update_New_date_DB = db[1].Trim(); }
+                        Global.FW_CB.FW_Version = product.Update_New_Version_CB;
+                        Global.FW_DB.FW_Version = product.Update_New_Version_DB;
+                    }
+                }
+                else if (product.Update_New_menthod == "BuildIn")
+                {
+                    product.Update_New_Version_CB = product.BuildinVersion_CB;
+                    product.Update_New_Version_DB = product.BuildinVersion_DB;
+                }
+                if (Global.Eng_debug_flag) Console.WriteLine("Found [" + port + "] " + product.Model_Name + " " + product.ProductMode + " CB " + product.ProductVersion_CB + " DB " + product.ProductVersion_DB + " x" + product.Driver_Qty);
+                Global.Log += "Found [" + port + "] " + product.Model_Name + " " + product.ProductMode + " CB " + product.ProductVersion_CB + " DB " + product.ProductVersion_DB + " x" + product.Driver_Qty + Environment.NewLine;
+            }
+            e.Result = Global.dictionary_COM.Count > 0;
+        }
+
+        private void bw_USB_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        {
+            Circle(true);
+        }
+
+        /// <summary>
+        /// Fills a product's fields from its infor.xml entry, once per model.
+        /// </summary>
+        private static void Load_Product_Infor(Product product, XmlElement entry)
+        {
+            if (entry == null || product.Model_Name == entry.GetAttribute("Model_Name")) return;
+            product.Model_Name = entry.GetAttribute("Model_Name");
+            product.Model_AP = entry.GetAttribute("Model_AP");
+            product.Model_BT = entry.GetAttribute("Model_BT");
+            product.Model_AP_driver = entry.GetAttribute("Model_AP_driver");
+            product.Model_BT_driver = entry.GetAttribute("Model_BT_driver");
+            product.UpdateEEPROM = entry.GetAttribute("UpdateEEPROM");
+            product.Update_New_menthod = entry.GetAttribute("Update_New_menthod");
+            product.ServerAction = entry.GetAttribute("ServerAction");
+            product.ServerFileName = entry.GetAttribute("ServerFileName");
+            product.FWKeyWord_CB = entry.GetAttribute("FWKeyWord_CB");
+            product.FWKeyWord_DB = entry.GetAttribute("FWKeyWord_DB");
+            product.BuildinVersion_CB = entry.GetAttribute("BuildinVersion_CB");
+            product.BuildinVersion_DB = entry.GetAttribute("BuildinVersion_DB");
+            product.BuildinVersion_EEPROM = entry.GetAttribute("BuildinVersion_EEPROM");
+            product.BuildinVersion_EEPROM_KP = entry.GetAttribute("BuildinVersion_EEPROM_KP");
+        }
         /// <summary>
         /// Downloads the server's program into tmp_file with progress, then swaps it with the running program
         /// (sources_file, kept aside as tmp_file + ".old") through MoveFileEx. Result is true when the new program

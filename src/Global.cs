@@ -93,6 +93,12 @@ namespace MelneNo
         /// </summary>
         public void GetComName()
         {
+            dictionary_COM.Clear();
+            foreach (string port in SerialPort.GetPortNames())
+            {
+                if (!dictionary_COM.ContainsKey(port))
+                    dictionary_COM.Add(port, new Product { Serial_Port = port });
+            }
         }
     }
 }

@@ -70,9 +70,10 @@ namespace MelneNo.Tests
         public readonly string Folder;
         readonly Process process;
 
-        public Fota(int port)
+        /// <summary>folder: the files to answer from; a new empty folder when null.</summary>
+        public Fota(int port, string folder = null)
         {
-            Folder = StandIn.TempFolder("fota" + port);
+            Folder = folder ?? StandIn.TempFolder("fota" + port);
             Address = "http://127.0.0.1:" + port + "/";
             process = StandIn.Start(Path.Combine("fota", "fota.py"), "--port " + port + " --root \"" + Folder + "\"");
             for (int i = 0; i < 100; i++)

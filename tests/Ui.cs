@@ -43,6 +43,7 @@ namespace MelneNo.Tests
         public static Form_Main Start()
         {
             Global.Search_Product_Count = 1;
+            Global.SW_Server = new Global.SW_Info();
             Form_Main form = new Form_Main();
             form.Show();
             return form;
@@ -53,10 +54,11 @@ namespace MelneNo.Tests
             return Field<Control>(form, control).Visible;
         }
 
-        /// <summary>Stops further searches, lets the running workers end, then closes the window.</summary>
+        /// <summary>Stops further searches, lets the window's Shown and its workers run out, then closes it.</summary>
         public static void Close(Form_Main form)
         {
             SetField(form, "update_status", true);
+            Pump(() => false, 1);
             Pump(delegate
             {
                 foreach (FieldInfo f in typeof(Form_Main).GetFields(Any))
