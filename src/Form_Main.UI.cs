@@ -82,6 +82,36 @@ namespace MelneNo
                 case "Load Product = 1":
                     Load_Product_Screen(Global.dictionary_COM[Global.COMportAddress]);
                     break;
+                case "FW Update ?":
+                case "Custom : ?":
+                    Form_UpdateQuestion = new Form_Msg_UpdateQuestion(state == "FW Update ?" ? "Do you want to update the firmware?"
+                        : "Do you want to update the firmware with " + Path.GetFileName(Global.FileName) + "?");
+                    Global.OK_flag = Form_UpdateQuestion.ShowDialog(this) == DialogResult.Yes;
+                    Form_UpdateQuestion.Dispose();
+                    Form_UpdateQuestion = null;
+                    break;
+                case "Custom_Compatible_Fail":
+                    label_Internet.Text = "This firmware is not compatible with the lamp.";
+                    Show_Panel(panel_Internet, 88);
+                    button_1.Visible = false;
+                    break;
+                case "FW Update":
+                    Zoom_MainForm(true);
+                    label_FW_Update_Msg.Text = "Updating the firmware." + Environment.NewLine + "Please keep the lamp connected.";
+                    label_FW_Update_Msg.Visible = true;
+                    Show_Panel(panel_FW_Update, 60);
+                    break;
+                case "FW Update Fail":
+                    Zoom_MainForm(false);
+                    label_fw_update_fail_Msg.Text = "Please check the lamp's connection and try again." + Environment.NewLine + "The log is saved as " + Global.export_fileName + ".";
+                    Show_Panel(panel_fw_update_fail, 100);
+                    break;
+                case "CB Update Complete":
+                case "DB Update Complete":
+                    Zoom_MainForm(true);
+                    label_UpdateComplete.Text = (state == "CB Update Complete" ? "The controller firmware is updated." : "The firmware is updated.") + Environment.NewLine + "Press OK to read the lamp again.";
+                    Show_Panel(panel_UpdateComplete, 40);
+                    break;
                 case "SW Update?":
                     Zoom_MainForm(true);
                     label_SW_Program_Version.Text = "V" + Global.SW_Program.Version;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Ports;
 using System.Net;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -190,16 +191,157 @@ namespace MelneNo
                 Load_UI("SW Update Fail", true);
             }
         }
-        private void bw_Upgrade_MutiDB_DoWork(object sender, DoWorkEventArgs e) { }
-        private void bw_Upgrade_MutiDB_ProgressChanged(object sender, ProgressChangedEventArgs e) { }
-        private void bw_Upgrade_MutiDB_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) { }
+        /// <summary>
+        /// Driver firmware for a lamp with several drivers: the line goes to the drivers, then each driver in turn
+        /// enters its bootloader and receives Global.FW_DB. e.Result is true when every driver took the image.
+        /// </summary>
+        private void bw_Upgrade_MutiDB_DoWork(object sender, DoWorkEventArgs e)
+        {
+            // When a CB image was also loaded, the driver steps carry on from the bar's current value.
+            int step = Global.FW_CB.BinaryData != null ? progBarPlus_FW_Update.Value + 1 : 0;
+            e.Result = false;
+            try
+            {
+                DateTime dt = DateTime.Now;
+                Product product;
+                if (!Global.dictionary_COM.TryGetValue(Global.COMportAddress, out product) || Global.FW_DB.BinaryData == null) return;
+                cls_universal cu = new cls_universal();
+
+                byte[] image = new byte[Global.FW_DB.FirmwareFileSize];
+                Array.Copy(Global.FW_DB.BinaryData, Global.FW_DB.STXStartAddress, image, 0, Global.FW_DB.FirmwareFileSize);
+                Global.FW_DB.BinaryData = image;
+                Global.FW_DB.STXStartAddress = 0;
+
+                Check_Product_Mode(0);
+                bw_Upgrade_MutiDB.ReportProgress(step++);
+                if (product.Model_Board == "CB")
+                {
+                    string driver = cu.SendData_Driver(Global.COMportAddress, product.BaudRate_AP);
+                    bw_Upgrade_MutiDB.ReportProgress(step++);
+                    Global.Log += "[Control Board => Driver Board] ==> Check Result(" + driver + ")" + Environment.NewLine;
+                    Check_Product_Mode(0);
+                    bw_Upgrade_MutiDB.ReportProgress(step++);
+                }
+                Global.Log += "[Check Lamp Status] ==> Model_Board must [DB] = now [" + product.Model_Board + "]" + Environment.NewLine;
+                if (product.Model_Board != "DB") return;
+
+                Global.P_comport = new SerialPort(Global.COMportAddress, 250000, Parity.None, 8, StopBits.One);
+                Global.P_comport.WriteTimeout = 1000;
+                Global.P_comport.ReadTimeout = 3000;
+                Global.P_comport.Open();
+
+                string s = "OK";
+                for (int ID = 1; ID <= product.Driver_Qty && Replied(s); ID++)
+                {
+                    // A driver already in its bootloader (an update cut short) takes the image without BOOTME.
+                    if (cu.DoReceive_CheckBOOTME(Global.COMportAddress) == "AP")
+                    {
+                        s = cu.SendData_BOOTME(Global.COMportAddress, product.BaudRate_AP, ID, 0);
+                        bw_Upgrade_MutiDB.ReportProgress(step++);
+                    }
+                    if (Replied(s)) s = Send_DB_Image(cu, ref step);
+                    if (Global.Eng_debug_flag) Console.WriteLine("[Driver " + ID + "] ==> End(" + s + ")");
+                    Global.Log += "[Driver " + ID + "] ==> End(" + s + ")" + Environment.NewLine;
+                }
+                e.Result = Replied(s);
+                Global.Log += "[Total MutiDB Update] " + product.BaudRate_AP + " ==> Total time : " + (DateTime.Now - dt).TotalMilliseconds + Environment.NewLine;
+            }
+            catch (Exception ex)
+            {
+                if (Global.Eng_debug_flag) Console.WriteLine("Update MutiDB Error => [ " + ex.ToString() + " ]");
+                Global.Log += "Update MutiDB Error => [ " + ex.ToString() + " ]" + Environment.NewLine;
+                e.Result = false;
+            }
+        }
+
+        private static bool Replied(string s)
+        {
+            return s != "" && s != "Error" && s != "NA";
+        }
+
+        /// <summary>
+        /// YMODEM of Global.FW_DB to the drivers in their bootloader: SOHStart, the 1024-byte STX blocks (the last
+        /// one padded with 0xFF), EOT, SOHEnd; stops at the first reply that is "", "Error" or "NA" and returns it.
+        /// </summary>
+        private string Send_DB_Image(cls_universal cu, ref int step)
+        {
+            string s = cu.SendData_SOHStart(Global.COMportAddress, Global.FileName != "" ? Path.GetFileName(Global.FileName) : "fw.bin", Global.FW_DB.FirmwareFileSize.ToString());
+            bw_Upgrade_MutiDB.ReportProgress(step++);
+            for (int k = 0; Replied(s) && k * 1024 < Global.FW_DB.FirmwareFileSize; k++)
+            {
+                byte[] buffer = new byte[1024];
+                for (int j = 0; j < 1024; j++)
+                {
+                    buffer[j] = k * 1024 + j < Global.FW_DB.FirmwareFileSize ? Global.FW_DB.BinaryData[k * 1024 + j] : (byte)0xFF;
+                }
+                s = cu.SendData_STX(Global.COMportAddress, k + 1, buffer);
+                bw_Upgrade_MutiDB.ReportProgress(step++);
+            }
+            if (Replied(s))
+            {
+                s = cu.SendData_EOT(Global.COMportAddress);
+                bw_Upgrade_MutiDB.ReportProgress(step++);
+            }
+            if (Replied(s))
+            {
+                s = cu.SendData_SOHEnd(Global.COMportAddress);
+                bw_Upgrade_MutiDB.ReportProgress(step++);
+            }
+            return s;
+        }
+
+        private void bw_Upgrade_MutiDB_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        {
+            bw_Upgrade_DB_ProgressChanged(sender, e);
+        }
+
+        /// <summary>
+        /// As for one driver: the port is closed, then the EEPROM tables or the reboot and the completion screen.
+        /// </summary>
+        private void bw_Upgrade_MutiDB_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            bw_Upgrade_DB_RunWorkerCompleted(sender, e);
+        }
         private void bw_install_driver_DoWork(object sender, DoWorkEventArgs e) { }
         private void bw_install_driver_ProgressChanged(object sender, ProgressChangedEventArgs e) { }
         private void bw_install_driver_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) { }
-        private void Upgrade_CB() { }
-        private void Upgrade_DB() { }
-        private void Upgrade_MutiDB() { }
-        private void Upgrade_EEPROM() { }
+        private void Upgrade_CB()
+        {
+            Start_Upgrade(bw_Upgrade_CB);
+        }
+
+        private void Upgrade_DB()
+        {
+            Start_Upgrade(bw_Upgrade_DB);
+        }
+
+        private void Upgrade_MutiDB()
+        {
+            Start_Upgrade(bw_Upgrade_MutiDB);
+        }
+
+        /// <summary>
+        /// The EEPROM tables; the versions they are stamped with are the product's built-in ones.
+        /// </summary>
+        private void Upgrade_EEPROM()
+        {
+            if (Global._dic_EEPROM != null) Global.EEPROM_Version = Global.dictionary_COM[Global.COMportAddress].BuildinVersion_EEPROM.Trim();
+            if (Global._dic_EEPROM_KP != null) Global.EEPROM_Version_KP = Global.dictionary_COM[Global.COMportAddress].BuildinVersion_EEPROM_KP.Trim();
+            Start_Upgrade(bw_Upgrade_EEPROM);
+        }
+
+        /// <summary>
+        /// Shows the progress and starts a flash worker; update_status keeps any search from interrupting it.
+        /// </summary>
+        private void Start_Upgrade(BackgroundWorker worker)
+        {
+            update_status = true;
+            Load_UI("FW Update", true);
+            if (!worker.IsBusy)
+            {
+                worker.RunWorkerAsync();
+            }
+        }
         private void button_SWUpdate_OK_Click(object sender, EventArgs e)
         {
             Load_UI("SW Update", true);
@@ -222,8 +364,20 @@ namespace MelneNo
         {
             button_SWUpdate_Cancel_Click(sender, e);
         }
-        private void button_fw_Update_Fail_Click(object sender, EventArgs e) { }
-        private void button_UpdateComplete_Click(object sender, EventArgs e) { }
+        /// <summary>
+        /// OK after a flash, failed or complete: the lamp is searched again.
+        /// </summary>
+        private void button_fw_Update_Fail_Click(object sender, EventArgs e)
+        {
+            update_status = false;
+            Global.Search_Product_Count = 1;
+            Search_Product();
+        }
+
+        private void button_UpdateComplete_Click(object sender, EventArgs e)
+        {
+            button_fw_Update_Fail_Click(sender, e);
+        }
         private void button_2_Click(object sender, EventArgs e) { }
         private void button_installdriver_Click(object sender, EventArgs e) { }
         private void button_Read_Click(object sender, EventArgs e) { }

@@ -26,6 +26,7 @@ namespace MelneNo
             label_Msg.Text = message;
             label_Msg.TextAlign = ContentAlignment.MiddleCenter;
 
+            button_Yes.BackColor = Color.FromArgb(64, 64, 64);
             button_Yes.DialogResult = DialogResult.Yes;
             button_Yes.FlatStyle = FlatStyle.Flat;
             button_Yes.Font = new Font("Arial", 10f);
@@ -34,6 +35,7 @@ namespace MelneNo
             button_Yes.Size = new Size(100, 32);
             button_Yes.Text = "Yes";
 
+            button_No.BackColor = Color.FromArgb(64, 64, 64);
             button_No.DialogResult = DialogResult.No;
             button_No.FlatStyle = FlatStyle.Flat;
             button_No.Font = new Font("Arial", 10f);

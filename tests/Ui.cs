@@ -49,6 +49,17 @@ namespace MelneNo.Tests
             return form;
         }
 
+        /// <summary>An embedded resource of the program, e.g. Resource("EEPROM.X_[3.0].bin").</summary>
+        public static object Resource(string name)
+        {
+            using (System.IO.Stream stream = typeof(Form_Main).Assembly.GetManifestResourceStream("MelneNo.Resources." + name))
+            {
+                byte[] data = new byte[stream.Length];
+                stream.Read(data, 0, data.Length);
+                return data;
+            }
+        }
+
         public static bool Visible(object form, string control)
         {
             return Field<Control>(form, control).Visible;
@@ -66,6 +77,25 @@ namespace MelneNo.Tests
                 return true;
             }, 120);
             form.Dispose();
+        }
+
+        /// <summary>Answers the next update question (Form_Msg_UpdateQuestion) once it is open.</summary>
+        public static void Answer(DialogResult answer)
+        {
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += delegate
+            {
+                foreach (Form open in Application.OpenForms)
+                {
+                    if (open is Form_Msg_UpdateQuestion)
+                    {
+                        timer.Dispose();
+                        open.DialogResult = answer;
+                        return;
+                    }
+                }
+            };
+            timer.Start();
         }
 
         /// <summary>Runs the message loop until the condition holds or the seconds are up.</summary>

@@ -48,13 +48,23 @@ import tty
 SOH, STX, EOT, ACK, NAK = 0x01, 0x02, 0x04, 0x06, 0x15
 
 
+def _crc_table():
+    table = []
+    for i in range(256):
+        crc = i << 8
+        for _ in range(8):
+            crc = ((crc << 1) ^ 0x1021) if crc & 0x8000 else crc << 1
+        table.append(crc & 0xFFFF)
+    return table
+
+
+CRC_TABLE = _crc_table()
+
+
 def crc16(data):
     crc = 0
     for b in data:
-        crc ^= b << 8
-        for _ in range(8):
-            crc = ((crc << 1) ^ 0x1021) if crc & 0x8000 else crc << 1
-            crc &= 0xFFFF
+        crc = ((crc << 8) & 0xFFFF) ^ CRC_TABLE[(crc >> 8) ^ b]
     return crc
 
 
@@ -103,6 +113,7 @@ class Lamp:
         self.silent = False
         self.transfer = None
         self.state_file = state_file
+        self.rows_only = False
         self.save()
 
     def save(self):
@@ -253,6 +264,7 @@ class Lamp:
         if name == 'CRC':
             return str(crc16(b.region(int(args[1]))))
         if name in ('WEE', 'WKP', 'WLUX'):
+            self.rows_only = True
             if b.calibration != 3:
                 return None
             data = bytes.fromhex(args[-1])
@@ -329,15 +341,24 @@ def main():
     signal.signal(signal.SIGINT, stop)
     print('lamp on %s (%s)' % (link, os.ttyname(slave)), flush=True)
 
+    # The state is written before the reply goes out; after EEPROM row writes only once the line is quiet.
     buf = b''
+    unsaved = False
     while True:
-        select.select([master], [], [])
+        if not select.select([master], [], [], 0.2)[0]:
+            if unsaved:
+                lamp.save()
+                unsaved = False
+            continue
         try:
             data = os.read(master, 65536)
         except OSError:
             continue
+        lamp.rows_only = False
         buf, reply = lamp.feed(buf + data)
-        lamp.save()
+        unsaved = lamp.rows_only
+        if not unsaved:
+            lamp.save()
         if reply:
             os.write(master, reply)
 
