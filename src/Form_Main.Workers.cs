@@ -378,7 +378,48 @@ namespace MelneNo
         {
             button_fw_Update_Fail_Click(sender, e);
         }
-        private void button_2_Click(object sender, EventArgs e) { }
+        /// <summary>
+        /// The custom update: a firmware file the user chooses is flashed as the Update button flashes, when it
+        /// carries the lamp's controller or driver keyword and check_CustomUpdate allows its version.
+        /// </summary>
+        private void button_2_Click(object sender, EventArgs e)
+        {
+            OpenFileDialog1.Filter = "Firmware (*.bin)|*.bin|All files (*.*)|*.*";
+            if (OpenFileDialog1.ShowDialog(this) != DialogResult.OK) return;
+
+            Product product = Global.dictionary_COM[Global.COMportAddress];
+            Global.FW_CB.BinaryData = null;
+            Global.FW_DB.BinaryData = null;
+            Global._dic_EEPROM = null;
+            Global._dic_EEPROM_KP = null;
+            Global._dic_EEPROM_LUX = null;
+            Global.EEPROM_Version = "";
+            Global.EEPROM_Version_KP = "";
+            Global.EEPROM_Flag = 0;
+            Global.FileName = OpenFileDialog1.FileName;
+
+            Global.Firmware cb = Check_UpdateFile(Global.FileName, "", null, product.FWKeyWord_CB);
+            Global.Firmware db = Check_UpdateFile(Global.FileName, "", null, product.Driver_Qty > 0 ? product.FWKeyWord_DB : "");
+            bool is_CB = cb.Check_Result.Contains(":");
+            bool is_DB = !is_CB && db.Check_Result.Contains(":");
+            Tuple<bool, bool, bool, bool, bool> allowed = null;
+            if (is_CB || is_DB)
+            {
+                allowed = check_CustomUpdate(is_CB ? cb.FW_Version.Replace("V", "") : "", product.ProductVersion_CB.Replace("V", "").Replace(" ", "").Trim(),
+                    is_DB ? db.FW_Version.Replace("V", "") : "", product.ProductVersion_DB.Replace("V", "").Replace(" ", "").Trim());
+            }
+            if (allowed == null || !(is_CB ? allowed.Item1 : allowed.Item2))
+            {
+                Load_UI("Custom_Compatible_Fail", false);
+                return;
+            }
+
+            if (is_CB) Global.FW_CB = cb; else Global.FW_DB = db;
+            if (allowed.Item3) load_buildin_eeprom("ALL"); else if (allowed.Item4) load_buildin_eeprom("KP");
+            if (allowed.Item5) load_buildin_eeprom("LUX");
+            Global.select_method = "Custom_Update";
+            Upgrade();
+        }
         private void button_installdriver_Click(object sender, EventArgs e) { }
         private void button_Read_Click(object sender, EventArgs e) { }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -93,6 +94,26 @@ namespace MelneNo.Tests
                         open.DialogResult = answer;
                         return;
                     }
+                }
+            };
+            timer.Start();
+        }
+
+        /// <summary>Types the path into the next open-file dialog and presses Open; null presses Cancel.</summary>
+        public static void ChooseFile(string path)
+        {
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += delegate
+            {
+                foreach (Form open in new System.Collections.Generic.List<Form>(Application.OpenForms.Cast<Form>()))
+                {
+                    if (!open.GetType().FullName.Contains("CommonDialog")) continue;
+                    timer.Dispose();
+                    foreach (Control c in open.Controls)
+                        if (c is ComboBox && ((ComboBox)c).DropDownStyle == ComboBoxStyle.DropDown && path != null) c.Text = path;
+                    foreach (Control c in open.Controls)
+                        if (c is Button && c.Text == (path != null ? "Open" : "Cancel")) ((Button)c).PerformClick();
+                    return;
                 }
             };
             timer.Start();
