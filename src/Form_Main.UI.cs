@@ -57,8 +57,9 @@ namespace MelneNo
             {
                 case "Searching SW Update":
                 case "Search Product":
+                case "Install Driver":
                     Zoom_MainForm(true);
-                    label_Search_1.Text = state == "Search Product" ? "Searching for product..." : "Checking for update...";
+                    label_Search_1.Text = state == "Search Product" ? "Searching for product..." : state == "Install Driver" ? "Installing the driver..." : "Checking for update...";
                     label_Search_1.Visible = true;
                     Show_Panel(panel_Search_Product, 60);
                     Circle(true);

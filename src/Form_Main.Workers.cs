@@ -302,9 +302,44 @@ namespace MelneNo
         {
             bw_Upgrade_DB_RunWorkerCompleted(sender, e);
         }
-        private void bw_install_driver_DoWork(object sender, DoWorkEventArgs e) { }
-        private void bw_install_driver_ProgressChanged(object sender, ProgressChangedEventArgs e) { }
-        private void bw_install_driver_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) { }
+        /// <summary>
+        /// Runs the USB-serial driver installer that ships beside the program (Driver\USB_Serial_Driver_Setup.exe)
+        /// and waits for it. Result is true when it ran and ended with 0.
+        /// </summary>
+        private void bw_install_driver_DoWork(object sender, DoWorkEventArgs e)
+        {
+            e.Result = false;
+            string installer = Path.Combine(Path.Combine(Application.StartupPath, "Driver"), "USB_Serial_Driver_Setup.exe");
+            if (!File.Exists(installer))
+            {
+                if (Global.Eng_debug_flag) Console.WriteLine("Install driver => [ " + installer + " not found ]");
+                Global.Log += "Install driver => [ " + installer + " not found ]" + Environment.NewLine;
+                return;
+            }
+            using (Process setup = Process.Start(new ProcessStartInfo(installer) { UseShellExecute = false }))
+            {
+                while (!setup.WaitForExit(200))
+                {
+                    bw_install_driver.ReportProgress(0);
+                }
+                e.Result = setup.ExitCode == 0;
+                Global.Log += "Install driver => [ exit " + setup.ExitCode + " ]" + Environment.NewLine;
+            }
+        }
+
+        private void bw_install_driver_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        {
+            Circle(true);
+        }
+
+        private void bw_install_driver_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            string result = e.Error != null ? e.Error.Message : e.Result.ToString();
+            if (Global.Eng_debug_flag) Console.WriteLine("Install driver Result => [ " + result + " ]");
+            Global.Log += "Install driver Result => [ " + result + " ]" + Environment.NewLine;
+            Global.Search_Product_Count = 1;
+            Search_Product();
+        }
         private void Upgrade_CB()
         {
             Start_Upgrade(bw_Upgrade_CB);
@@ -420,7 +455,14 @@ namespace MelneNo
             Global.select_method = "Custom_Update";
             Upgrade();
         }
-        private void button_installdriver_Click(object sender, EventArgs e) { }
+        private void button_installdriver_Click(object sender, EventArgs e)
+        {
+            if (!bw_install_driver.IsBusy)
+            {
+                Load_UI("Install Driver", true);
+                bw_install_driver.RunWorkerAsync();
+            }
+        }
         private void button_Read_Click(object sender, EventArgs e) { }
 
         /// <summary>
