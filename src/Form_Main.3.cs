@@ -685,7 +685,7 @@ namespace MelneNo
             }
         }
 
-        private string SQL_Data_Source = "192.168.5.4";
+        private string SQL_Data_Source = Global.Setting("SQL", "DataSource", "192.168.5.4");
         private string SQL_Server = "sql-server.example";
         private string SQL_DBName = "Production_Management";
         private string SQL_UserName = "app_user";

@@ -140,7 +140,8 @@ namespace MelneNo
         /// <summary>
         /// The lamp screen (tall layout): the model's picture, installed and latest versions, and the Update button
         /// with the new version; up to date: panel_CB_Complete; latest versions unknown (update server out of reach):
-        /// panel_NoConnectInternet.
+        /// panel_NoConnectInternet. In engineer mode the controller's serial number and the EEPROM button show, and a
+        /// lamp found up to date is recorded.
         /// </summary>
         private void Load_Product_Screen(Product product)
         {
@@ -154,6 +155,11 @@ namespace MelneNo
             LabelFirmwareVersion_new.Text = Version_Text(product.Update_New_Version_CB, product.Update_New_Version_DB);
             LabelFirmwaredate_new.Text = product.Update_New_date_CB;
             Show_Panel(panel_LampMsg, 330);
+
+            textBox_CB_SN.Text = product.Product_ArraySN_CB;
+            textBox_CB_SN.Visible = Global.engineer_mode == 1;
+            button_Read.Text = "EEPROM";
+            button_Read.Visible = Global.engineer_mode == 1 && product.Driver_Qty > 0;
 
             bool known = product.Update_New_Version_CB != "";
             bool cb_new = known && versionTodouble(product.Update_New_Version_CB) > versionTodouble(product.ProductVersion_CB);
@@ -176,6 +182,7 @@ namespace MelneNo
                 label_Complete_date.Text = product.Update_New_date_CB;
                 panel_CB_Complete.Size = new Size(340, 70);
                 Show_Panel(panel_CB_Complete, 418);
+                if (Global.engineer_mode == 1) save_Lamp_version();
             }
         }
 

@@ -463,7 +463,20 @@ namespace MelneNo
                 bw_install_driver.RunWorkerAsync();
             }
         }
-        private void button_Read_Click(object sender, EventArgs e) { }
+        /// <summary>
+        /// Engineer mode: the EEPROM button shows each driver's EEPROM version.
+        /// </summary>
+        private void button_Read_Click(object sender, EventArgs e)
+        {
+            Product product = Global.dictionary_COM[Global.COMportAddress];
+            cls_universal cu = new cls_universal();
+            string text = "EEPROM";
+            for (int ID = 1; ID <= product.Driver_Qty; ID++)
+            {
+                text += Environment.NewLine + ID + ": " + cu.SendData_ReadEEPROM_version(Global.COMportAddress, product.BaudRate_AP, ID, true);
+            }
+            button_Read.Text = text;
+        }
 
         /// <summary>
         /// Reads the image (the file when a name is given, else data) and finds the board's keyword followed at once

@@ -95,4 +95,40 @@ namespace MelneNo.Tests
             StandIn.Stop(process);
         }
     }
+
+    /// <summary>
+    /// Runs the SQL Server stand-in (stubs/sqlserver/sqlserver.py) on 127.0.0.1:Port, with its files in a folder of
+    /// its own, and lists a table's rows.
+    /// </summary>
+    sealed class SqlServer : IDisposable
+    {
+        public const int Port = 14331;
+        readonly string folder = StandIn.TempFolder("sqlserver" + Port);
+        readonly Process process;
+
+        public SqlServer()
+        {
+            process = StandIn.Start(Path.Combine("sqlserver", "sqlserver.py"), "--port " + Port + " --folder \"" + folder + "\"");
+            for (int i = 0; i < 100; i++)
+            {
+                try { new System.Net.Sockets.TcpClient("127.0.0.1", Port).Close(); break; }
+                catch (System.Net.Sockets.SocketException) { Thread.Sleep(50); }
+            }
+        }
+
+        /// <summary>The rows of Database.Table, one line each, values tab-separated.</summary>
+        public string Rows(string table)
+        {
+            Process list = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(StandIn.Root, "stubs", "sqlserver", "sqlserver.py") + "\" --folder \"" + folder + "\" --list " + table)
+            { UseShellExecute = false, RedirectStandardOutput = true });
+            string rows = list.StandardOutput.ReadToEnd();
+            list.WaitForExit();
+            return rows;
+        }
+
+        public void Dispose()
+        {
+            StandIn.Stop(process);
+        }
+    }
 }

@@ -46,6 +46,7 @@ namespace MelneNo.Tests
             Global.Search_Product_Count = 1;
             Global.SW_Server = new Global.SW_Info();
             Form_Main form = new Form_Main();
+            SetField(form, "SQL_Data_Source", "127.0.0.1," + SqlServer.Port);
             form.Show();
             return form;
         }
@@ -80,15 +81,15 @@ namespace MelneNo.Tests
             form.Dispose();
         }
 
-        /// <summary>Answers the next update question (Form_Msg_UpdateQuestion) once it is open.</summary>
-        public static void Answer(DialogResult answer)
+        /// <summary>Answers the next dialog of that type (the update question, or "MessageBoxForm") once it is open.</summary>
+        public static void Answer(DialogResult answer, string dialog = "Form_Msg_UpdateQuestion")
         {
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += delegate
             {
-                foreach (Form open in Application.OpenForms)
+                foreach (Form open in new System.Collections.Generic.List<Form>(Application.OpenForms.Cast<Form>()))
                 {
-                    if (open is Form_Msg_UpdateQuestion)
+                    if (open.GetType().Name == dialog)
                     {
                         timer.Dispose();
                         open.DialogResult = answer;
