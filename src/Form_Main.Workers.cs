@@ -423,14 +423,6 @@ namespace MelneNo
             if (OpenFileDialog1.ShowDialog(this) != DialogResult.OK) return;
 
             Product product = Global.dictionary_COM[Global.COMportAddress];
-            Global.FW_CB.BinaryData = null;
-            Global.FW_DB.BinaryData = null;
-            Global._dic_EEPROM = null;
-            Global._dic_EEPROM_KP = null;
-            Global._dic_EEPROM_LUX = null;
-            Global.EEPROM_Version = "";
-            Global.EEPROM_Version_KP = "";
-            Global.EEPROM_Flag = 0;
             Global.FileName = OpenFileDialog1.FileName;
 
             Global.Firmware cb = Check_UpdateFile(Global.FileName, "", null, product.FWKeyWord_CB);
@@ -449,7 +441,11 @@ namespace MelneNo
                 return;
             }
 
-            if (is_CB) Global.FW_CB = cb; else Global.FW_DB = db;
+            // Only the chosen image and the tables allowed with it are flashed; nothing is left from an earlier attempt.
+            Global.FW_CB = is_CB ? cb : new Global.Firmware();
+            Global.FW_DB = is_CB ? new Global.Firmware() : db;
+            Global._dic_EEPROM = Global._dic_EEPROM_KP = Global._dic_EEPROM_LUX = null;
+            Global.EEPROM_Version = Global.EEPROM_Version_KP = "";
             if (allowed.Item3) load_buildin_eeprom("ALL"); else if (allowed.Item4) load_buildin_eeprom("KP");
             if (allowed.Item5) load_buildin_eeprom("LUX");
             Global.select_method = "Custom_Update";

@@ -16,7 +16,7 @@ namespace MelneNo.Tests
             {
                 Global.FOTA_new = fota.Address;
                 Form_Main form = Ui.Start();
-                Assert.True(Ui.Pump(() => Ui.Visible(form, "panel_LampMsg"), 60));
+                Assert.True(Ui.Pump(() => Ui.Visible(form, "panel_LampMsg"), 60), Global.Log);
 
                 Product product = Global.dictionary_COM[lamp.Port];
                 Assert.Equal(lamp.Port, Global.COMportAddress);

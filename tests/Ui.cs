@@ -67,8 +67,8 @@ namespace MelneNo.Tests
             return Field<Control>(form, control).Visible;
         }
 
-        /// <summary>Stops further searches, lets the window's Shown and its workers run out, then closes it.</summary>
-        public static void Close(Form_Main form)
+        /// <summary>Stops further searches and lets the window's Shown and its workers run out.</summary>
+        public static void Settle(Form_Main form)
         {
             SetField(form, "update_status", true);
             Pump(() => false, 1);
@@ -78,6 +78,11 @@ namespace MelneNo.Tests
                     if (f.FieldType == typeof(System.ComponentModel.BackgroundWorker) && ((System.ComponentModel.BackgroundWorker)f.GetValue(form)).IsBusy) return false;
                 return true;
             }, 120);
+        }
+
+        public static void Close(Form_Main form)
+        {
+            Settle(form);
             form.Dispose();
         }
 
