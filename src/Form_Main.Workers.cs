@@ -67,7 +67,7 @@ namespace MelneNo
                         string[] cb = latest[0].Split(':');
                         string[] db = latest[1].Split(':');
                         if (cb.Length == 2) { product.Update_New_Version_CB = cb[0].Trim(); product.Update_New_date_CB = cb[1].Trim(); }
-                        if (db.Length == 2) { product.Update_New_Version_DB = db[0].Trim(); product.Update_New_date_DB = db[1].Trim(); }
+                        if (db.Length == 2) product.Update_New_Version_DB = db[0].Trim();
                         Global.FW_CB.FW_Version = product.Update_New_Version_CB;
                         Global.FW_DB.FW_Version = product.Update_New_Version_DB;
                     }
@@ -95,10 +95,7 @@ namespace MelneNo
         {
             if (entry == null || product.Model_Name == entry.GetAttribute("Model_Name")) return;
             product.Model_Name = entry.GetAttribute("Model_Name");
-            product.Model_AP = entry.GetAttribute("Model_AP");
-            product.Model_BT = entry.GetAttribute("Model_BT");
             product.Model_AP_driver = entry.GetAttribute("Model_AP_driver");
-            product.Model_BT_driver = entry.GetAttribute("Model_BT_driver");
             product.UpdateEEPROM = entry.GetAttribute("UpdateEEPROM");
             product.Update_New_menthod = entry.GetAttribute("Update_New_menthod");
             product.ServerAction = entry.GetAttribute("ServerAction");
@@ -110,6 +107,7 @@ namespace MelneNo
             product.BuildinVersion_EEPROM = entry.GetAttribute("BuildinVersion_EEPROM");
             product.BuildinVersion_EEPROM_KP = entry.GetAttribute("BuildinVersion_EEPROM_KP");
         }
+
         /// <summary>
         /// Downloads the server's program into tmp_file with progress, then swaps it with the running program
         /// (sources_file, kept aside as tmp_file + ".old") through MoveFileEx. Result is true when the new program

@@ -12,10 +12,7 @@ namespace MelneNo
 
         //infor.xml
         public string Model_Name = "";
-        public string Model_AP = "";
-        public string Model_BT = "";
         public string Model_AP_driver = "";
-        public string Model_BT_driver = "";
         public string UpdateEEPROM = "";
         public string Update_New_menthod = "";
         public string ServerAction = "";
@@ -39,6 +36,5 @@ namespace MelneNo
         public string Update_New_Version_CB = "";
         public string Update_New_Version_DB = "";
         public string Update_New_date_CB = "";
-        public string Update_New_date_DB = "";
     }
 }
