@@ -78,7 +78,7 @@ namespace MelneNo.Tests
                     Assert.Equal("508/16", lamp.State(board, "eeprom_rows") + "/" + lamp.State(board, "lux_rows"));
                     Assert.Equal("3.0_" + today, lamp.State(board, "eeprom_version"));
                     Assert.Equal("1", lamp.State(board, "calibration"));
-                    byte[] table = (byte[])Ui.Resource("EEPROM.PND2608000" + driver + "_[3.0].bin");
+                    byte[] table = Ui.Resource("EEPROM.PND2608000" + driver + "_[3.0].bin");
                     byte[] rows = new byte[500 * 128];
                     for (int r = 8; r < 508; r++) Array.Copy(table, r * 130 + 2, rows, (r - 8) * 128, 128);
                     Assert.Equal(cu.GetCRC16(rows).ToString(), lamp.State(board, "crc3"));

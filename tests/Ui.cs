@@ -52,7 +52,7 @@ namespace MelneNo.Tests
         }
 
         /// <summary>An embedded resource of the program, e.g. Resource("EEPROM.X_[3.0].bin").</summary>
-        public static object Resource(string name)
+        public static byte[] Resource(string name)
         {
             using (System.IO.Stream stream = typeof(Form_Main).Assembly.GetManifestResourceStream("MelneNo.Resources." + name))
             {
