@@ -94,7 +94,7 @@ namespace MelneNo
                 case "Custom_Compatible_Fail":
                     label_Internet.Text = "This firmware is not compatible with the lamp.";
                     Show_Panel(panel_Internet, 88);
-                    button_1.Visible = false;
+                    button_1.Visible = panel_CB_Complete.Visible = false;
                     break;
                 case "FW Update":
                     Zoom_MainForm(true);

@@ -21,7 +21,7 @@ namespace MelneNo.Tests
         }
 
         [Fact]
-        public void CustomUpdate_FlashesTheChosenControllerImage_AndRefusesAnotherModelsFile()
+        public void CustomUpdate_FlashesTheChosenControllerImage_AndRefusesAnotherModelsFile_AlsoWhenUpToDate()
         {
             using (Lamp lamp = new Lamp("spot.ini", 52))
             {
@@ -47,6 +47,15 @@ namespace MelneNo.Tests
                 Assert.True(Ui.Pump(() => Ui.Visible(form, "panel_UpdateComplete"), 60));
                 Assert.Equal("V2.4", lamp.State("controller", "version"));
                 Assert.Equal("3000", lamp.State("controller", "image_size"));
+
+                // Up to date now: the compatibility message must not stay behind the up-to-date panel.
+                Ui.Click(form, "button_UpdateComplete_Click");
+                Assert.True(Ui.Pump(() => Ui.Visible(form, "panel_CB_Complete"), 60));
+                Ui.ChooseFile(FirmwareFile("Q10_CB_FW_", "V2.5"));
+                Ui.Click(form, "button_2_Click");
+                Assert.True(Ui.Visible(form, "panel_Internet"));
+                Assert.False(Ui.Visible(form, "panel_CB_Complete"));
+                Assert.Equal("V2.4", lamp.State("controller", "version"));
                 Ui.Close(form);
             }
         }
