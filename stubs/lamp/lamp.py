@@ -6,8 +6,11 @@ the lamp described by an ini file (see the *.ini beside this file). It keeps the
 after every change and at the end, to the state file (ini: [lamp], [controller], [driver1]..[driverN]).
 
     python3 lamp.py DESCRIPTION.ini [--port N] [--state FILE] [--mode AP|BT] [--stop-after BLOCKS]
+                        [--calibration-delay N[,N...]]
 
 --stop-after: the lamp answers that many firmware blocks, then answers nothing more (the failure path).
+--calibration-delay: per driver, how many calibration reads after a CAL asks for a new mode still answer the old one
+(a driver slow to switch; 9 or more: one that does not switch within the program's tries). A missing value is 0.
 
 Wire contract (src/cls_universal.cs speaks it):
 - Commands are ASCII lines "NAME arg..." ended by CR LF; the reply is one line ended by CR LF. "NAK" refuses.
@@ -79,6 +82,9 @@ class Board:
         self.image_size = 0
         self.image_crc = 0
         self.calibration = 1
+        self.target = 1
+        self.wait = 0
+        self.delay = 0
         self.eeprom_version = section.get('eeprom_version', '')
         self.rows = {}
         self.kp = {}
@@ -102,11 +108,13 @@ class Board:
 
 
 class Lamp:
-    def __init__(self, desc, mode, stop_after, state_file):
+    def __init__(self, desc, mode, stop_after, state_file, delays=()):
         self.controller = Board(desc['controller'], mode, desc['controller'].get('sn', ''))
         qty = desc['lamp'].getint('driver_qty', 0)
         sns = [s.strip() for s in desc['driver'].get('sn', '').split(',')] if qty else []
         self.drivers = [Board(desc['driver'], 'AP', sns[i]) for i in range(qty)]
+        for d, delay in zip(self.drivers, delays):
+            d.delay = delay
         self.line = 'controller'
         self.stop_after = stop_after
         self.blocks = 0
@@ -216,7 +224,7 @@ class Lamp:
         if name == 'REBOOT':
             for b in [self.controller] + self.drivers:
                 b.mode = 'AP'
-                b.calibration = 1
+                b.calibration = b.target = 1
             self.line = 'controller'
             self.transfer = None
             return 'OK'
@@ -252,9 +260,16 @@ class Lamp:
         if b is self.controller:
             return None
         if name == 'CAL':
-            b.calibration = int(args[1])
+            if int(args[1]) != b.target:
+                b.target, b.wait = int(args[1]), b.delay
+            if not b.wait:
+                b.calibration = b.target
             return 'OK'
         if name == 'CALGET':
+            if b.wait:
+                b.wait -= 1
+            else:
+                b.calibration = b.target
             return str(b.calibration)
         if name == 'EESAVE':
             b.eeprom_version = args[1] + '_' + args[2]
@@ -315,6 +330,7 @@ def main():
     parser.add_argument('--state', default='')
     parser.add_argument('--mode', default='')
     parser.add_argument('--stop-after', type=int, default=None)
+    parser.add_argument('--calibration-delay', default='')
     args = parser.parse_args()
 
     desc = configparser.ConfigParser()
@@ -322,7 +338,8 @@ def main():
     for section in ('lamp', 'controller', 'driver'):
         if section not in desc:
             desc[section] = {}
-    lamp = Lamp(desc, args.mode or desc['lamp'].get('mode', 'AP'), args.stop_after, args.state)
+    lamp = Lamp(desc, args.mode or desc['lamp'].get('mode', 'AP'), args.stop_after, args.state,
+                [int(n) for n in args.calibration_delay.split(',') if n])
 
     master, slave = os.openpty()
     tty.setraw(slave)
