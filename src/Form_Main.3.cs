@@ -115,7 +115,7 @@ namespace MelneNo
         /// Worker for the memory update on Global.COMportAddress. It switches a control board to
         /// driver-board communication, opens the port at 250000 baud, then handles each driver in
         /// turn: calibration mode 3, LUX table, main or KP table with CRC checks, version stamp,
-        /// then calibration mode 1. Result is the last value of write_done.
+        /// then calibration mode 1. Result is true only when every driver's write_done ended true.
         /// </summary>
         private void bw_Upgrade_EEPROM_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -185,6 +185,7 @@ namespace MelneNo
                 DateTime Time_end = DateTime.Now;//20150825 add:for test time
 
                 bool write_done = true;
+                bool all_done = true;
 
                 int times = 0;
 
@@ -192,8 +193,9 @@ namespace MelneNo
                 // indexed 0-based by times.
                 for (; times < Global.dictionary_COM[Global.COMportAddress].Driver_Qty; times++)
                 {
-                    // Calibration mode 3 must read back as "3" before any write. A driver that
-                    // never reports it is skipped.
+                    // Calibration mode 3 must read back as "3" before any write, with up to five
+                    // attempts for each driver. A driver that never reports it is skipped and fails.
+                    try_count = 0;
                     do
                     {
                         if(Global.Eng_debug_flag) Console.WriteLine("############### Set [ " + (times + 1).ToString() + " ] CalibrationMode - Start ###############");
@@ -553,9 +555,11 @@ namespace MelneNo
                             try_count++;
                         } while (str_data != "1" && try_count < 5);
                     }//init_status
+                    else write_done = false;
+                    all_done = all_done && write_done;
                 }//for
 
-                e.Result = write_done;
+                e.Result = all_done;
                 Time_end = DateTime.Now;//20150825 add:for test time
                 TimeSpan ts = Time_end - Time_start;
 

@@ -63,9 +63,9 @@ namespace MelneNo.Tests
         }
 
         [Fact]
-        public void Update_SeveralDriversWithEepromTables_FlashesEachDriverAndWritesTheTables()
+        public void Update_SeveralDriversWithEepromTables_FlashesEachDriverAndWritesTheTables_AlsoToASlowDriver()
         {
-            using (Lamp lamp = new Lamp("panel.ini", 49))
+            using (Lamp lamp = new Lamp("panel.ini", 49, "--calibration-delay 0,4"))
             {
                 Global.FOTA_new = "";
                 Form_Main form = Update(240);
@@ -103,6 +103,20 @@ namespace MelneNo.Tests
                 Ui.Close(form);
             }
             File.Delete(log);
+        }
+
+        [Fact]
+        public void Update_DriverThatNeverEntersCalibration_EndsOnUpdateFailed()
+        {
+            using (Lamp lamp = new Lamp("panel.ini", 55, "--calibration-delay 9,0"))
+            {
+                Global.FOTA_new = "";
+                Form_Main form = Update(240);
+                Assert.True(Ui.Visible(form, "panel_fw_update_fail"));
+                Assert.Equal("0/508", lamp.State("driver1", "eeprom_rows") + "/" + lamp.State("driver2", "eeprom_rows"));
+                Ui.Close(form);
+            }
+            File.Delete(Path.Combine(Application.StartupPath, Global.export_fileName));
         }
 
         [Fact]
