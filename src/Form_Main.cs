@@ -344,14 +344,14 @@ namespace MelneNo
                             {
                                 if (sSW_Server.Length == 2)
                                 {
-                                    // "V1.2" gives 1 + 2 × 0.1 = 1.2, and "V1.2.3" gives 1 + 0.2 +
-                                    // 0.003 = 1.203. Any other part count leaves 0, and a
+                                    // "V1.2" gives 1 + 2 × 0.01 = 1.02, and "V1.2.3" gives 1 + 0.02 +
+                                    // 0.0003 = 1.0203. Any other part count leaves 0, and a
                                     // non-numeric part throws into the catch.
-                                    dSW_Server = int.Parse(sSW_Server[0]) + int.Parse(sSW_Server[1]) * 0.1;
+                                    dSW_Server = int.Parse(sSW_Server[0]) + int.Parse(sSW_Server[1]) * 0.01;
                                 }
                                 else if (sSW_Server.Length == 3)
                                 {
-                                    dSW_Server = int.Parse(sSW_Server[0]) + int.Parse(sSW_Server[1]) * 0.1 + int.Parse(sSW_Server[2]) * 0.001;
+                                    dSW_Server = int.Parse(sSW_Server[0]) + int.Parse(sSW_Server[1]) * 0.01 + int.Parse(sSW_Server[2]) * 0.0001;
                                 }
                             }
                         }
@@ -369,11 +369,11 @@ namespace MelneNo
                                     // The running program uses the same scale, so the two values
                                     // compare directly. An empty program version stays 0, so any
                                     // server value above 0 offers an update.
-                                    dSW_Program = int.Parse(sSW_Server[0]) + int.Parse(sSW_Server[1]) * 0.1;
+                                    dSW_Program = int.Parse(sSW_Server[0]) + int.Parse(sSW_Server[1]) * 0.01;
                                 }
                                 else if (sSW_Server.Length == 3)
                                 {
-                                    dSW_Program = int.Parse(sSW_Server[0]) + int.Parse(sSW_Server[1]) * 0.1 + int.Parse(sSW_Server[2]) * 0.001;
+                                    dSW_Program = int.Parse(sSW_Server[0]) + int.Parse(sSW_Server[1]) * 0.01 + int.Parse(sSW_Server[2]) * 0.0001;
                                 }
                             }
                         }

@@ -40,12 +40,12 @@ namespace MelneNo.Tests
                 fota.Add("MelneNo", "MelneNo_2.2.exe", new byte[] { 1 });
                 fota.Add("MelneNo", "MelneNo_2.10.exe", new byte[] { 1 });
                 Global.FOTA_new = fota.Address;
-                foreach (string program in new[] { "2.1", "2.10", "2.11.0" })
+                foreach (string program in new[] { "2.1", "1.20", "2.10", "2.11.0" })
                 {
                     Global.SW_Program.Version = program;
                     DoWorkEventArgs check = new DoWorkEventArgs(null);
                     Ui.Call(form, "bw_SW_DoWork", form, check);
-                    Assert.Equal(program == "2.1", check.Result);
+                    Assert.Equal(program == "2.1" || program == "1.20", check.Result);
                     Assert.Equal("2.10", Global.SW_Server.Version);
                 }
             }
