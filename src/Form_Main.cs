@@ -91,8 +91,10 @@ namespace MelneNo
         internal static extern bool MoveFileEx(string lpExistingFileName, string lpNewFileName, MoveFileFlags dwFlags);
 
         /// <summary>
-        /// These are event codes that arrive in wParam, and WndProc compares wParam against them.
+        /// These are event codes that arrive in wParam of WM_DEVICECHANGE, and WndProc compares
+        /// wParam against them.
         /// </summary>
+        const int WM_DEVICECHANGE = 0x0219;
         const int DBT_DEVICEARRIVAL = 0x8000;
         const int DBT_DEVICEREMOVEPENDING = 0x8003;
         const int DBT_DEVICEREMOVECOMPLETE = 0x8004;
@@ -174,6 +176,7 @@ namespace MelneNo
             base.WndProc(ref m);
             try
             {
+                if (m.Msg != WM_DEVICECHANGE) return;
                 IntPtr wParam = m.WParam;
                 // Device-change event codes arrive in wParam. Only the three codes below start a
                 // product search, and all other values fall through.

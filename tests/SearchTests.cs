@@ -35,7 +35,7 @@ namespace MelneNo.Tests
         }
 
         [Fact]
-        public void Search_WithoutALamp_EndsAfterTenTries_OnTheNoProductScreen()
+        public void Search_WithoutALamp_EndsAfterTenTries_OnTheNoProductScreen_UntilADeviceArrives()
         {
             Global.FOTA_new = "";
             Form_Main form = Ui.Start();
@@ -43,6 +43,13 @@ namespace MelneNo.Tests
             Assert.Equal(11, Global.Search_Product_Count);
             Assert.Equal("No product found.", Ui.Field<Label>(form, "label_Search_1").Text);
             Assert.Empty(Global.dictionary_COM);
+
+            // A mouse move with both buttons and Shift held carries 7 in wParam, the node-change code.
+            Ui.Call(form, "WndProc", Message.Create(form.Handle, 0x0200, (IntPtr)7, IntPtr.Zero));
+            Assert.True(Ui.Visible(form, "button_installdriver"));
+            Ui.Call(form, "WndProc", Message.Create(form.Handle, 0x0219, (IntPtr)0x8000, IntPtr.Zero));
+            Assert.Equal(1, Global.Search_Product_Count);
+            Assert.True(Ui.Visible(form, "panel_Search_Product"));
             Ui.Close(form);
         }
 
