@@ -41,7 +41,7 @@ namespace MelneNo
                     SqlTran.Commit();
                     if (Global.Eng_debug_flag) Console.WriteLine("Save SN : " + Global.dictionary_COM[Global.COMportAddress].Product_ArraySN_CB + "  => [ Saved Success ]");
                     Global.Log = Global.Log + "Save SN : " + Global.dictionary_COM[Global.COMportAddress].Product_ArraySN_CB + "  => [ Saved Success ]" + Environment.NewLine;
-                    MessageBox.Show("[ Engineer_mode ] S/N : " + Global.dictionary_COM[Global.COMportAddress].Product_ArraySN_CB.Trim() + " => [ Saved Success ]", "Information", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    MessageBox.Show("[ Engineer_mode ] S/N : " + Global.dictionary_COM[Global.COMportAddress].Product_ArraySN_CB?.Trim() + " => [ Saved Success ]", "Information", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 }
                 catch (Exception ex)
                 {
@@ -61,9 +61,11 @@ namespace MelneNo
             {
                 // This catch handles failures before the insert runs, such as the server being
                 // unreachable or the COM entry lookup failing. It then closes the application.
-                if (Global.Eng_debug_flag) Console.WriteLine("Save SN : " + Global.dictionary_COM[Global.COMportAddress].Product_ArraySN_CB + " ] => [ " + ex.ToString() + " ]");
-                Global.Log = Global.Log + "Save SN : " + Global.dictionary_COM[Global.COMportAddress].Product_ArraySN_CB + " ] => [ " + ex.ToString() + " ]" + Environment.NewLine;
-                MessageBox.Show("[ Engineer_mode ] S/N : " + Global.dictionary_COM[Global.COMportAddress].Product_ArraySN_CB.Trim() + " can't connect SQL server.", "Information", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                Product product = new Product();
+                string SN = Global.dictionary_COM.TryGetValue(Global.COMportAddress, out product) ? product.Product_ArraySN_CB : "";
+                if (Global.Eng_debug_flag) Console.WriteLine("Save SN : " + SN + " ] => [ " + ex.ToString() + " ]");
+                Global.Log = Global.Log + "Save SN : " + SN + " ] => [ " + ex.ToString() + " ]" + Environment.NewLine;
+                MessageBox.Show("[ Engineer_mode ] S/N : " + SN?.Trim() + " can't connect SQL server.", "Information", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 
                 Application.Exit();
             }
