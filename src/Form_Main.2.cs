@@ -185,6 +185,7 @@ namespace MelneNo
                 Dictionary<string, string> _dif_product = new Dictionary<string, string>();
                 XmlDocument document = new XmlDocument();
                 document.Load(myStream);
+                myStream.Dispose();
 
                 sBOOTME = cu.DoReceive_CheckBOOTME(Global.COMportAddress);
                 switch (sBOOTME)

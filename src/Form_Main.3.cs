@@ -777,6 +777,7 @@ namespace MelneNo
                         break;
                     }
                 }
+                sr.Close();
             }
 
             // The label is visible only after a successful SQL check, so it doubles as the mode

@@ -122,6 +122,8 @@ namespace MelneNo
             if (flag) p = new Pen(Color.White); else p = new Pen(Color.Black);
             p.Width = 1;
             g.DrawLine(p, 16, 104, this.Width - 16, 104);
+            p.Dispose();
+            g.Dispose();
         }
         /// <summary>
         /// Turns "V2.10" into 2 + 10×0.01 = 2.10, and "2.9.2" into 2 + 9×0.01 + 2×0.0001 = 2.0902.
@@ -206,6 +208,7 @@ namespace MelneNo
                             preStream = assem.GetManifestResourceStream("MelneNo.Resources.EEPROM." + Global.dictionary_COM[Global.COMportAddress].Product_ArraySN_DB[i] + buildin_ee + ".bin");
                             if (preStream != null)
                             {
+                                preStream.Dispose();
                                 ee_count++;
                                 // A hit replaces the comma list with the single version that
                                 // matched. From the next driver on, only that version is tried,
@@ -230,6 +233,7 @@ namespace MelneNo
                             preStream = assem.GetManifestResourceStream("MelneNo.Resources.EEPROM_KP." + Global.dictionary_COM[Global.COMportAddress].Product_ArraySN_DB[i] + buildin_ee + ".bin");
                             if (preStream != null)
                             {
+                                preStream.Dispose();
                                 ee_KP_count++;
                                 Global.dictionary_COM[Global.COMportAddress].BuildinVersion_EEPROM_KP = xP[k].Trim();
                             }
@@ -240,6 +244,7 @@ namespace MelneNo
                     preStream = assem.GetManifestResourceStream("MelneNo.Resources.EEPROM_LUX." + Global.dictionary_COM[Global.COMportAddress].Product_ArraySN_DB[i] + ".bin");
                     if (preStream != null)
                     {
+                        preStream.Dispose();
                         ee_lux_count++;
                     }
 

@@ -25,7 +25,7 @@ namespace MelneNo
         {
             cls_universal cu = new cls_universal();
             XmlDocument document = new XmlDocument();
-            document.Load(Assembly.GetExecutingAssembly().GetManifestResourceStream("MelneNo.Resources.infor.xml"));
+            using (Stream infor = Assembly.GetExecutingAssembly().GetManifestResourceStream("MelneNo.Resources.infor.xml")) document.Load(infor);
             int baudrate = int.Parse(document.SelectSingleNode("DiCon/Baudate/B").InnerText.Trim());
 
             foreach (string port in new List<string>(Global.dictionary_COM.Keys))

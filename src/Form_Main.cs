@@ -123,6 +123,7 @@ namespace MelneNo
                 Bitmap img = new Bitmap(imgStream);
 
                 Button _button = ((Button)sender);
+                if (_button.BackgroundImage != null) _button.BackgroundImage.Dispose();
                 _button.BackgroundImage = img;
             }
         }
@@ -137,6 +138,7 @@ namespace MelneNo
                 Bitmap img = new Bitmap(imgStream);
 
                 Button _button = ((Button)sender);
+                if (_button.BackgroundImage != null) _button.BackgroundImage.Dispose();
                 _button.BackgroundImage = img;
             }
         }
@@ -151,6 +153,7 @@ namespace MelneNo
                 Bitmap img = new Bitmap(imgStream);
 
                 Button _button = ((Button)sender);
+                if (_button.BackgroundImage != null) _button.BackgroundImage.Dispose();
                 _button.BackgroundImage = img;
             }
         }
@@ -165,6 +168,7 @@ namespace MelneNo
                 Bitmap img = new Bitmap(imgStream);
 
                 Button _button = ((Button)sender);
+                if (_button.BackgroundImage != null) _button.BackgroundImage.Dispose();
                 _button.BackgroundImage = img;
             }
         }
