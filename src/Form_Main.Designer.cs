@@ -13,11 +13,11 @@ namespace MelneNo
         /// </summary>
         private void InitializeComponent()
         {
-            ComponentResourceManager manager = new ComponentResourceManager(typeof(Form_Main));
-            ProgBar.cBlendItems items = new ProgBar.cBlendItems();
-            ProgBar.cFocalPoints points = new ProgBar.cFocalPoints();
-            ProgBar.cBlendItems items2 = new ProgBar.cBlendItems();
-            ProgBar.cFocalPoints points2 = new ProgBar.cFocalPoints();
+            ComponentResourceManager resources = new ComponentResourceManager(typeof(Form_Main));
+            ProgBar.cBlendItems cBlendItems1 = new ProgBar.cBlendItems();
+            ProgBar.cFocalPoints cFocalPoints1 = new ProgBar.cFocalPoints();
+            ProgBar.cBlendItems cBlendItems2 = new ProgBar.cBlendItems();
+            ProgBar.cFocalPoints cFocalPoints2 = new ProgBar.cFocalPoints();
             this.label5 = new Label();
             this.button_1 = new Button();
             this.button_2 = new Button();
@@ -88,7 +88,7 @@ namespace MelneNo
             this.panel_CB_Complete.SuspendLayout();
             this.panel_fw_update_fail.SuspendLayout();
             this.panel_UpdateComplete.SuspendLayout();
-            base.SuspendLayout();
+            this.SuspendLayout();
             this.label5.AutoSize = true;
             this.label5.Location = new Point(0x758, 0x430);
             this.label5.Margin = new Padding(6, 0, 6, 0);
@@ -97,7 +97,7 @@ namespace MelneNo
             this.label5.TabIndex = 13;
             this.label5.Text = "旋转速度 :";
             this.button_1.AutoSize = true;
-            this.button_1.BackgroundImage = (Image) manager.GetObject("button_1.BackgroundImage");
+            this.button_1.BackgroundImage = (Image) resources.GetObject("button_1.BackgroundImage");
             this.button_1.BackgroundImageLayout = ImageLayout.None;
             this.button_1.FlatAppearance.BorderColor = Color.Black;
             this.button_1.FlatAppearance.BorderSize = 0;
@@ -113,7 +113,7 @@ namespace MelneNo
             this.button_1.Click += new EventHandler(this.button_1_Click);
             this.button_1.MouseEnter += new EventHandler(this.button_1_MouseEnter);
             this.button_1.MouseLeave += new EventHandler(this.button_1_MouseLeave);
-            this.button_2.BackgroundImage = (Image) manager.GetObject("button_2.BackgroundImage");
+            this.button_2.BackgroundImage = (Image) resources.GetObject("button_2.BackgroundImage");
             this.button_2.BackgroundImageLayout = ImageLayout.None;
             this.button_2.FlatAppearance.BorderColor = Color.Black;
             this.button_2.FlatAppearance.BorderSize = 0;
@@ -260,7 +260,7 @@ namespace MelneNo
             this.panel_sw_update.Size = new Size(340, 0xa2);
             this.panel_sw_update.TabIndex = 0x39;
             this.panel_sw_update.Paint += new PaintEventHandler(this.panel_init_Paint);
-            this.button_SWUpdate_OK.BackgroundImage = (Image) manager.GetObject("button_SWUpdate_OK.BackgroundImage");
+            this.button_SWUpdate_OK.BackgroundImage = (Image) resources.GetObject("button_SWUpdate_OK.BackgroundImage");
             this.button_SWUpdate_OK.BackgroundImageLayout = ImageLayout.None;
             this.button_SWUpdate_OK.FlatAppearance.BorderColor = Color.Black;
             this.button_SWUpdate_OK.FlatAppearance.BorderSize = 0;
@@ -277,7 +277,7 @@ namespace MelneNo
             this.button_SWUpdate_OK.Click += new EventHandler(this.button_SWUpdate_OK_Click);
             this.button_SWUpdate_OK.MouseEnter += new EventHandler(this.button_1_MouseEnter);
             this.button_SWUpdate_OK.MouseLeave += new EventHandler(this.button_1_MouseLeave);
-            this.button_SWUpdate_Cancel.BackgroundImage = (Image) manager.GetObject("button_SWUpdate_Cancel.BackgroundImage");
+            this.button_SWUpdate_Cancel.BackgroundImage = (Image) resources.GetObject("button_SWUpdate_Cancel.BackgroundImage");
             this.button_SWUpdate_Cancel.BackgroundImageLayout = ImageLayout.None;
             this.button_SWUpdate_Cancel.FlatAppearance.BorderColor = Color.Black;
             this.button_SWUpdate_Cancel.FlatAppearance.BorderSize = 0;
@@ -344,7 +344,7 @@ namespace MelneNo
             this.panel_Search_Product.Size = new Size(340, 0x6d);
             this.panel_Search_Product.TabIndex = 0x3a;
             this.panel_Search_Product.Visible = false;
-            this.button_installdriver.BackgroundImage = (Image) manager.GetObject("button_installdriver.BackgroundImage");
+            this.button_installdriver.BackgroundImage = (Image) resources.GetObject("button_installdriver.BackgroundImage");
             this.button_installdriver.BackgroundImageLayout = ImageLayout.None;
             this.button_installdriver.FlatAppearance.BorderColor = Color.Black;
             this.button_installdriver.FlatAppearance.BorderSize = 0;
@@ -393,9 +393,9 @@ namespace MelneNo
             this.panel_Tool_Update.TabIndex = 0x3b;
             this.panel_Tool_Update.Visible = false;
             this.progBarPlus_Tool_Update.BarBackColor = Color.FromArgb(80, 80, 80);
-            items.iColor = new Color[] { Color.FromArgb(0, 0, 0), Color.FromArgb(0, 0, 0), Color.FromArgb(0xff, 0xff, 0xff), Color.FromArgb(0xff, 0xff, 0xff) };
-            items.iPoint = new float[] { 0f, 0.5341615f, 0.9472049f, 1f };
-            this.progBarPlus_Tool_Update.BarColorBlend = items;
+            cBlendItems1.iColor = new Color[] { Color.FromArgb(0, 0, 0), Color.FromArgb(0, 0, 0), Color.FromArgb(0xff, 0xff, 0xff), Color.FromArgb(0xff, 0xff, 0xff) };
+            cBlendItems1.iPoint = new float[] { 0f, 0.5341615f, 0.9472049f, 1f };
+            this.progBarPlus_Tool_Update.BarColorBlend = cBlendItems1;
             this.progBarPlus_Tool_Update.BarColorSolid = Color.Silver;
             this.progBarPlus_Tool_Update.BarColorSolidB = Color.Silver;
             this.progBarPlus_Tool_Update.BarLengthValue = 1;
@@ -414,9 +414,9 @@ namespace MelneNo
             this.progBarPlus_Tool_Update.Corners.UpperRight = 10;
             this.progBarPlus_Tool_Update.CylonInterval = 1;
             this.progBarPlus_Tool_Update.CylonMove = 5f;
-            points.CenterPoint = (PointF) manager.GetObject("cFocalPoints1.CenterPoint");
-            points.FocusScales = (PointF) manager.GetObject("cFocalPoints1.FocusScales");
-            this.progBarPlus_Tool_Update.FocalPoints = points;
+            cFocalPoints1.CenterPoint = (PointF) resources.GetObject("cFocalPoints1.CenterPoint");
+            cFocalPoints1.FocusScales = (PointF) resources.GetObject("cFocalPoints1.FocusScales");
+            this.progBarPlus_Tool_Update.FocalPoints = cFocalPoints1;
             this.progBarPlus_Tool_Update.Font = new Font("Comic Sans MS", 9f, FontStyle.Bold);
             this.progBarPlus_Tool_Update.ForeColor = Color.Transparent;
             this.progBarPlus_Tool_Update.Location = new Point(0x19, 0x80);
@@ -480,7 +480,7 @@ namespace MelneNo
             this.button_Read.Visible = false;
             this.button_Read.Click += new EventHandler(this.button_Read_Click);
             this.button_Cancel_2.BackColor = Color.Transparent;
-            this.button_Cancel_2.BackgroundImage = (Image) manager.GetObject("button_Cancel_2.BackgroundImage");
+            this.button_Cancel_2.BackgroundImage = (Image) resources.GetObject("button_Cancel_2.BackgroundImage");
             this.button_Cancel_2.BackgroundImageLayout = ImageLayout.Zoom;
             this.button_Cancel_2.Cursor = Cursors.Arrow;
             this.button_Cancel_2.FlatAppearance.BorderSize = 0;
@@ -500,7 +500,7 @@ namespace MelneNo
             this.panel_sw_update_fail.Name = "panel_sw_update_fail";
             this.panel_sw_update_fail.Size = new Size(340, 0xa2);
             this.panel_sw_update_fail.TabIndex = 0x3d;
-            this.button_sw_Update_Fail.BackgroundImage = (Image) manager.GetObject("button_sw_Update_Fail.BackgroundImage");
+            this.button_sw_Update_Fail.BackgroundImage = (Image) resources.GetObject("button_sw_Update_Fail.BackgroundImage");
             this.button_sw_Update_Fail.BackgroundImageLayout = ImageLayout.None;
             this.button_sw_Update_Fail.FlatAppearance.BorderColor = Color.Black;
             this.button_sw_Update_Fail.FlatAppearance.BorderSize = 0;
@@ -531,9 +531,9 @@ namespace MelneNo
             this.panel_FW_Update.TabIndex = 0x3e;
             this.panel_FW_Update.Visible = false;
             this.progBarPlus_FW_Update.BarBackColor = Color.FromArgb(80, 80, 80);
-            items2.iColor = new Color[] { Color.FromArgb(0, 0, 0), Color.FromArgb(0, 0, 0), Color.FromArgb(0xff, 0xff, 0xff), Color.FromArgb(0xff, 0xff, 0xff) };
-            items2.iPoint = new float[] { 0f, 0.5341615f, 0.9472049f, 1f };
-            this.progBarPlus_FW_Update.BarColorBlend = items2;
+            cBlendItems2.iColor = new Color[] { Color.FromArgb(0, 0, 0), Color.FromArgb(0, 0, 0), Color.FromArgb(0xff, 0xff, 0xff), Color.FromArgb(0xff, 0xff, 0xff) };
+            cBlendItems2.iPoint = new float[] { 0f, 0.5341615f, 0.9472049f, 1f };
+            this.progBarPlus_FW_Update.BarColorBlend = cBlendItems2;
             this.progBarPlus_FW_Update.BarColorSolid = Color.Silver;
             this.progBarPlus_FW_Update.BarColorSolidB = Color.Silver;
             this.progBarPlus_FW_Update.BarLengthValue = 1;
@@ -552,9 +552,9 @@ namespace MelneNo
             this.progBarPlus_FW_Update.Corners.UpperRight = 10;
             this.progBarPlus_FW_Update.CylonInterval = 1;
             this.progBarPlus_FW_Update.CylonMove = 5f;
-            points2.CenterPoint = (PointF) manager.GetObject("cFocalPoints2.CenterPoint");
-            points2.FocusScales = (PointF) manager.GetObject("cFocalPoints2.FocusScales");
-            this.progBarPlus_FW_Update.FocalPoints = points2;
+            cFocalPoints2.CenterPoint = (PointF) resources.GetObject("cFocalPoints2.CenterPoint");
+            cFocalPoints2.FocusScales = (PointF) resources.GetObject("cFocalPoints2.FocusScales");
+            this.progBarPlus_FW_Update.FocalPoints = cFocalPoints2;
             this.progBarPlus_FW_Update.Font = new Font("Comic Sans MS", 9f, FontStyle.Bold);
             this.progBarPlus_FW_Update.ForeColor = Color.Transparent;
             this.progBarPlus_FW_Update.Location = new Point(6, 0x3d);
@@ -623,7 +623,7 @@ namespace MelneNo
             this.label2.TabIndex = 60;
             this.label2.Text = "Update Failed";
             this.label2.TextAlign = ContentAlignment.MiddleCenter;
-            this.button_fw_Update_Fail.BackgroundImage = (Image) manager.GetObject("button_fw_Update_Fail.BackgroundImage");
+            this.button_fw_Update_Fail.BackgroundImage = (Image) resources.GetObject("button_fw_Update_Fail.BackgroundImage");
             this.button_fw_Update_Fail.BackgroundImageLayout = ImageLayout.None;
             this.button_fw_Update_Fail.FlatAppearance.BorderColor = Color.Black;
             this.button_fw_Update_Fail.FlatAppearance.BorderSize = 0;
@@ -648,7 +648,7 @@ namespace MelneNo
             this.label_fw_update_fail_Msg.TabIndex = 0x19;
             this.label_fw_update_fail_Msg.TextAlign = ContentAlignment.TopCenter;
             this.button_Cancel_1.BackColor = Color.Transparent;
-            this.button_Cancel_1.BackgroundImage = (Image) manager.GetObject("button_Cancel_1.BackgroundImage");
+            this.button_Cancel_1.BackgroundImage = (Image) resources.GetObject("button_Cancel_1.BackgroundImage");
             this.button_Cancel_1.BackgroundImageLayout = ImageLayout.Zoom;
             this.button_Cancel_1.Cursor = Cursors.Arrow;
             this.button_Cancel_1.FlatAppearance.BorderColor = Color.Black;
@@ -669,7 +669,7 @@ namespace MelneNo
             this.panel_UpdateComplete.Name = "panel_UpdateComplete";
             this.panel_UpdateComplete.Size = new Size(340, 0xa2);
             this.panel_UpdateComplete.TabIndex = 0x42;
-            this.button_UpdateComplete.BackgroundImage = (Image) manager.GetObject("button_UpdateComplete.BackgroundImage");
+            this.button_UpdateComplete.BackgroundImage = (Image) resources.GetObject("button_UpdateComplete.BackgroundImage");
             this.button_UpdateComplete.BackgroundImageLayout = ImageLayout.None;
             this.button_UpdateComplete.FlatAppearance.BorderColor = Color.Black;
             this.button_UpdateComplete.FlatAppearance.BorderSize = 0;
@@ -700,35 +700,35 @@ namespace MelneNo
             this.label_Engineer_Mode.TabIndex = 0x3a;
             this.label_Engineer_Mode.Text = "Engineer                  Mode";
             this.label_Engineer_Mode.Visible = false;
-            base.AutoScaleMode = AutoScaleMode.None;
-            base.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            this.AutoScaleMode = AutoScaleMode.None;
+            this.AutoSizeMode = AutoSizeMode.GrowAndShrink;
             this.BackColor = Color.Black;
-            this.BackgroundImage = (Image) manager.GetObject("$this.BackgroundImage");
+            this.BackgroundImage = (Image) resources.GetObject("$this.BackgroundImage");
             this.BackgroundImageLayout = ImageLayout.None;
-            base.ClientSize = new Size(340, 550);
-            base.Controls.Add(this.label_Engineer_Mode);
-            base.Controls.Add(this.panel_UpdateComplete);
-            base.Controls.Add(this.button_Cancel_1);
-            base.Controls.Add(this.panel_fw_update_fail);
-            base.Controls.Add(this.panel_CB_Complete);
-            base.Controls.Add(this.panel_FW_Update);
-            base.Controls.Add(this.panel_sw_update_fail);
-            base.Controls.Add(this.panel_LampMsg);
-            base.Controls.Add(this.panel_Main);
-            base.Controls.Add(this.panel_Tool_Update);
-            base.Controls.Add(this.panel_Search_Product);
-            base.Controls.Add(this.panel_sw_update);
-            base.Controls.Add(this.label5);
+            this.ClientSize = new Size(340, 550);
+            this.Controls.Add(this.label_Engineer_Mode);
+            this.Controls.Add(this.panel_UpdateComplete);
+            this.Controls.Add(this.button_Cancel_1);
+            this.Controls.Add(this.panel_fw_update_fail);
+            this.Controls.Add(this.panel_CB_Complete);
+            this.Controls.Add(this.panel_FW_Update);
+            this.Controls.Add(this.panel_sw_update_fail);
+            this.Controls.Add(this.panel_LampMsg);
+            this.Controls.Add(this.panel_Main);
+            this.Controls.Add(this.panel_Tool_Update);
+            this.Controls.Add(this.panel_Search_Product);
+            this.Controls.Add(this.panel_sw_update);
+            this.Controls.Add(this.label5);
             this.DoubleBuffered = true;
             this.Font = new Font("Arial", 15.75f, FontStyle.Regular, GraphicsUnit.Point, 0);
             this.ForeColor = Color.White;
-            base.FormBorderStyle = FormBorderStyle.None;
-            base.Icon = (Icon) manager.GetObject("$this.Icon");
-            base.Margin = new Padding(6);
-            base.Name = "Form_Main";
-            base.StartPosition = FormStartPosition.CenterScreen;
-            base.Load += new EventHandler(this.Form1_Load);
-            base.Shown += new EventHandler(this.Form_Main_Shown);
+            this.FormBorderStyle = FormBorderStyle.None;
+            this.Icon = (Icon) resources.GetObject("$this.Icon");
+            this.Margin = new Padding(6);
+            this.Name = "Form_Main";
+            this.StartPosition = FormStartPosition.CenterScreen;
+            this.Load += new EventHandler(this.Form1_Load);
+            this.Shown += new EventHandler(this.Form_Main_Shown);
             this.MouseDown += new MouseEventHandler(this.Form1_MouseDown);
             this.MouseMove += new MouseEventHandler(this.Form1_MouseMove);
             this.panel_LampMsg.ResumeLayout(false);
@@ -745,8 +745,8 @@ namespace MelneNo
             this.panel_CB_Complete.ResumeLayout(false);
             this.panel_fw_update_fail.ResumeLayout(false);
             this.panel_UpdateComplete.ResumeLayout(false);
-            base.ResumeLayout(false);
-            base.PerformLayout();
+            this.ResumeLayout(false);
+            this.PerformLayout();
         }
     }
 }
