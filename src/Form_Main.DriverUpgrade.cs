@@ -38,7 +38,7 @@ namespace MelneNo
                 export_update_log();
                 Load_UI("FW Update Fail", true);
             }
-            else if ((bool)e.Result == true)// Finish
+            else if ((bool)e.Result)// Finish
             {
                 if (Global.Eng_debug_flag)
                     Console.WriteLine("Update CB Result Finish => [ true ] ");
@@ -170,11 +170,11 @@ namespace MelneNo
             Global.dictionary_COM[Global.COMportAddress].Model_Board = "";
             string sBOOTME = "";
 
-            // Defaults to "CB". If there is no usable version reply or no BOOTME reply, the XML
+            // Defaults to "CB". If there is no usable model reply or no BOOTME reply, the XML
             // lookup is skipped and the board still counts as CB.
             string sresult = "CB";
-            string sVersion = "";
-            MelneNo.Product _product = new MelneNo.Product();
+            string sModel = "";
+            Product _product;
             if (Global.dictionary_COM.TryGetValue(Global.COMportAddress, out _product))
             {
                 cls_universal cu = new cls_universal();
@@ -182,7 +182,6 @@ namespace MelneNo
                 // The resource name must match the embedded file exactly. Otherwise the stream is
                 // null and document.Load throws.
                 Stream myStream = myAssembly.GetManifestResourceStream("MelneNo.Resources.infor.xml");
-                Dictionary<string, string> _dif_product = new Dictionary<string, string>();
                 XmlDocument document = new XmlDocument();
                 document.Load(myStream);
                 myStream.Dispose();
@@ -194,14 +193,13 @@ namespace MelneNo
                         {
 
                             XmlNodeList elementsByTagName = document.SelectNodes("DiCon/Baudate/B");
-                            foreach (XmlNode node3 in elementsByTagName)
+                            foreach (XmlNode baudrate in elementsByTagName)
                             {
-                                string innerText2 = node3.InnerText;
                                 // int.Parse throws if a B entry is not a plain integer.
-                                sVersion = cu.SendData_Model(Global.COMportAddress, int.Parse(node3.InnerText.Trim()), ID, 1);
+                                sModel = cu.SendData_Model(Global.COMportAddress, int.Parse(baudrate.InnerText.Trim()), ID, 1);
                                 if (Global.Eng_debug_flag)
-                                    Console.WriteLine("AP check Baudate => " + node3.InnerText.Trim() + " : " + sVersion);
-                                Global.Log += "AP check Baudate => " + node3.InnerText.Trim() + " : " + sVersion + Environment.NewLine;
+                                    Console.WriteLine("AP check Baudate => " + baudrate.InnerText.Trim() + " : " + sModel);
+                                Global.Log += "AP check Baudate => " + baudrate.InnerText.Trim() + " : " + sModel + Environment.NewLine;
                                 // This break leaves after the first B entry, so only the first
                                 // listed baud rate is tried.
                                 break;
@@ -209,32 +207,32 @@ namespace MelneNo
                         }
                         break;
                     case "BT":
-                        sVersion = cu.SendData_Bootloader_Read_Version(Global.COMportAddress);
+                        sModel = cu.SendData_Bootloader_Read_Version(Global.COMportAddress);
                         break;
                     default:
                         break;
                 }
 
-                if ((sVersion != "") && (sVersion != "Error") && (sBOOTME != ""))
+                if ((sModel != "") && (sModel != "Error") && (sBOOTME != ""))
                 {
                     // This reported name is looked up under its _LR entry. All other names are
                     // looked up as they are.
-                    if (sVersion == "Pelvitix_Q10_Color") sVersion = "Pelvitix_Q10_Color_LR";
+                    if (sModel == "Pelvitix_Q10_Color") sModel = "Pelvitix_Q10_Color_LR";
 
                     // The model name from the lamp goes straight into the XPath literal, so a name
                     // containing an apostrophe makes SelectSingleNode throw. A name is checked
                     // against Model_<mode> first (CB), then Model_<mode>_driver (DB). If neither
                     // matches, the result is "".
-                    string xpath = "/DiCon/keyword[@Model_" + sBOOTME + "='" + sVersion + "']";
-                    XmlNode node2 = document.SelectSingleNode(xpath);
-                    XmlElement xmlelement = (XmlElement)node2;
-                    if (node2 == null)
+                    string xpath = "/DiCon/keyword[@Model_" + sBOOTME + "='" + sModel + "']";
+                    XmlNode keyword = document.SelectSingleNode(xpath);
+                    XmlElement xmlelement = (XmlElement)keyword;
+                    if (keyword == null)
                     {
-                        xpath = "/DiCon/keyword[@Model_" + sBOOTME + "_driver='" + sVersion + "']";
-                        node2 = document.SelectSingleNode(xpath);
-                        xmlelement = (XmlElement)node2;
+                        xpath = "/DiCon/keyword[@Model_" + sBOOTME + "_driver='" + sModel + "']";
+                        keyword = document.SelectSingleNode(xpath);
+                        xmlelement = (XmlElement)keyword;
 
-                        if (node2 == null)
+                        if (keyword == null)
                             sresult = "";
                         else
                             sresult = "DB";
@@ -267,8 +265,8 @@ namespace MelneNo
 
             try
             {
-                DateTime dt3 = DateTime.Now;
-                MelneNo.Product _product = new MelneNo.Product();
+                DateTime dt = DateTime.Now;
+                Product _product;
                 if (Global.dictionary_COM.TryGetValue(Global.COMportAddress, out _product))
                 {
                     cls_universal cu = new cls_universal();
@@ -284,7 +282,7 @@ namespace MelneNo
                         // below index the cut array from its start. If the address plus the size
                         // runs past the loaded data, Array.Copy throws and the worker returns
                         // false.
-                        Array.Copy(btemp, (int)Global.FW_DB.STXStartAddress, Global.FW_DB.BinaryData, 0, Global.FW_DB.FirmwareFileSize);
+                        Array.Copy(btemp, Global.FW_DB.STXStartAddress, Global.FW_DB.BinaryData, 0, Global.FW_DB.FirmwareFileSize);
                         Global.FW_DB.STXStartAddress = 0;
 
                         /// 確認最後一個是不是 Driver/DB 的固件 END 
@@ -530,14 +528,11 @@ namespace MelneNo
                 }
                 // Elapsed time is logged whether the steps succeeded or not, but not when an
                 // exception jumps to the catch.
-                DateTime dt4 = DateTime.Now;
-                TimeSpan ts4 = dt4 - dt3;
-                double dcost = ts4.TotalMilliseconds;
-                String s2 = dcost.ToString();
+                String total_time = (DateTime.Now - dt).TotalMilliseconds.ToString();
 
                 if (Global.Eng_debug_flag)
-                    Console.WriteLine("[Total DB Update] " + Global.dictionary_COM[Global.COMportAddress].BaudRate_AP + " ==> Total time : " + s2);
-                Global.Log += "[Total DB Update] " + Global.dictionary_COM[Global.COMportAddress].BaudRate_AP + " ==> Total time : " + s2 + Environment.NewLine;
+                    Console.WriteLine("[Total DB Update] " + Global.dictionary_COM[Global.COMportAddress].BaudRate_AP + " ==> Total time : " + total_time);
+                Global.Log += "[Total DB Update] " + Global.dictionary_COM[Global.COMportAddress].BaudRate_AP + " ==> Total time : " + total_time + Environment.NewLine;
             }
             catch (Exception ex)
             {
@@ -584,7 +579,7 @@ namespace MelneNo
                 export_update_log();
                 Load_UI("FW Update Fail", true);
             }
-            else if ((bool)e.Result == true)// Finish
+            else if ((bool)e.Result)// Finish
             {
                 if (Global.Eng_debug_flag)
                     Console.WriteLine("Update DB Result Finish => [ true ] ");

@@ -319,7 +319,7 @@ namespace MelneNo
                     // network failure throws into the catch, which returns false.
                     string ResponseString =   wc.DownloadString(strResponseString);
 
-                    if (Global.Eng_debug_flag) Console.WriteLine("Check the latest version of the server => " + ResponseString.ToString());
+                    if (Global.Eng_debug_flag) Console.WriteLine("Check the latest version of the server => " + ResponseString);
                     ResponseString = ResponseString.Replace("\"", "").Trim();
                     // After quotes are removed, the reply must be a single "version:date" field. A
                     // reply containing a comma leaves e.Result unset, and the completion handler
@@ -345,7 +345,6 @@ namespace MelneNo
                         double dSW_Server = 0;
                         if (Global.SW_Server.Version != "")
                         {
-                            sSW_Server = null;
                             sSW_Server = Global.SW_Server.Version.Replace("V", "").Trim().Split('.');
                             if (sSW_Server != null)
                             {
@@ -367,7 +366,6 @@ namespace MelneNo
                         double dSW_Program = 0;
                         if (Global.SW_Program.Version != "")
                         {
-                            sSW_Server = null;
                             sSW_Server = Global.SW_Program.Version.Replace("V", "").Trim().Split('.');
                             if (sSW_Server != null)
                             {
@@ -489,8 +487,8 @@ namespace MelneNo
                         Global.P_comport.Close();
 
                     // This is logged even when the port was already closed.
-                    if (Global.Eng_debug_flag) Console.WriteLine(Global.P_comport.PortName.ToString() + " => Close");
-                    Global.Log += Global.P_comport.PortName.ToString() + " => Close" + Environment.NewLine;
+                    if (Global.Eng_debug_flag) Console.WriteLine(Global.P_comport.PortName + " => Close");
+                    Global.Log += Global.P_comport.PortName + " => Close" + Environment.NewLine;
                 }
             }
             catch (Exception ex)
@@ -515,7 +513,7 @@ namespace MelneNo
             {
                 DateTime dt = DateTime.Now;
 
-                Product product = new Product();
+                Product product;
                 if (Global.dictionary_COM.TryGetValue(Global.COMportAddress, out product))
                 {
                     cls_universal MyUniVersal = new cls_universal();
@@ -604,7 +602,7 @@ namespace MelneNo
                                                         // totalNum is 5. For 4096 bytes there are exactly 4
                                                         // packets. Convert.ToInt16 throws above 32767
                                                         // blocks, which ends as a failed update.
-                                                        int fileNum = Convert.ToInt16(Math.Floor((float)(Global.FW_CB.FirmwareFileSize / 1024f)));
+                                                        int fileNum = Convert.ToInt16(Math.Floor(Global.FW_CB.FirmwareFileSize / 1024f));
                                                         int extraBytes = Global.FW_CB.FirmwareFileSize % 1024;
                                                         if (extraBytes == 0)
                                                         {
@@ -730,14 +728,11 @@ namespace MelneNo
                     #endregion
                 }
 
-                DateTime dtend = DateTime.Now;
-                TimeSpan ts = dtend - dt;
-                double lp = ts.TotalMilliseconds;
-                String lp_to_S = lp.ToString();
+                String total_time = (DateTime.Now - dt).TotalMilliseconds.ToString();
                 // Elapsed milliseconds from the start of DoWork, including the trim and the port
                 // open.
-                if (Global.Eng_debug_flag) Console.WriteLine("[Total CB Update] " + Global.dictionary_COM[Global.COMportAddress].BaudRate_AP.ToString() + " ==> Total time : " + lp_to_S);
-                Global.Log += "[Total CB Update] " + Global.dictionary_COM[Global.COMportAddress].BaudRate_AP.ToString() + " ==> Total time : " + lp_to_S + Environment.NewLine;
+                if (Global.Eng_debug_flag) Console.WriteLine("[Total CB Update] " + Global.dictionary_COM[Global.COMportAddress].BaudRate_AP.ToString() + " ==> Total time : " + total_time);
+                Global.Log += "[Total CB Update] " + Global.dictionary_COM[Global.COMportAddress].BaudRate_AP.ToString() + " ==> Total time : " + total_time + Environment.NewLine;
             }
             catch (Exception ex)
             {
