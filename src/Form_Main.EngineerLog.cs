@@ -20,7 +20,7 @@ namespace MelneNo
             try
             {
                 // With pooling off, each call opens a new physical connection.
-                String ConnectionString = string.Format("User ID=" + SQL_UserName + "; Password=" + SQL_UserPassword + "; Trusted_Connection=False;Server=" + SQL_Server + ";Data Source=" + SQL_Data_Source + ";Initial Catalog=" + SQL_DBName + ";pooling=False");
+                String ConnectionString = "User ID=" + SQL_UserName + "; Password=" + SQL_UserPassword + "; Trusted_Connection=False;Server=" + SQL_Server + ";Data Source=" + SQL_Data_Source + ";Initial Catalog=" + SQL_DBName + ";pooling=False";
 
                 string SqlCmd = "INSERT INTO [Shipped_management_system].[dbo].[FW_update_Log] (SN, status, datetime,CB,DB)  VALUES(@SN,'1',GETDATE(), @CB, @DB); ";
                 // Strips every uppercase "V" and all spaces, so "V 1.02 " is stored as "1.02".
@@ -31,7 +31,7 @@ namespace MelneNo
                 SqlTransaction SqlTran = myCon.BeginTransaction();
                 SqlCommand myCmd = new SqlCommand(SqlCmd, myCon, SqlTran);
                 // A null serial is stored as an empty string.
-                myCmd.Parameters.AddWithValue("@SN", (object)Global.dictionary_COM[Global.COMportAddress].Product_ArraySN_CB ?? "");
+                myCmd.Parameters.AddWithValue("@SN", Global.dictionary_COM[Global.COMportAddress].Product_ArraySN_CB ?? "");
                 myCmd.Parameters.AddWithValue("@CB", versionCB);
                 myCmd.Parameters.AddWithValue("@DB", versionDB);
 
@@ -61,7 +61,7 @@ namespace MelneNo
             {
                 // This catch handles failures before the insert runs, such as the server being
                 // unreachable or the COM entry lookup failing. It then closes the application.
-                Product product = new Product();
+                Product product;
                 string SN = Global.dictionary_COM.TryGetValue(Global.COMportAddress, out product) ? product.Product_ArraySN_CB : "";
                 if (Global.Eng_debug_flag) Console.WriteLine("Save SN : " + SN + " ] => [ " + ex.ToString() + " ]");
                 Global.Log = Global.Log + "Save SN : " + SN + " ] => [ " + ex.ToString() + " ]" + Environment.NewLine;

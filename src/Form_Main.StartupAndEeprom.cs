@@ -56,7 +56,7 @@ namespace MelneNo
 
         private void Form1_MouseDown(object sender, MouseEventArgs e)
         {
-            startPoint = new Point((-e.X) + SystemInformation.FrameBorderSize.Width, (-e.Y) - SystemInformation.FrameBorderSize.Height); ;
+            startPoint = new Point((-e.X) + SystemInformation.FrameBorderSize.Width, (-e.Y) - SystemInformation.FrameBorderSize.Height);
         }
 
         /// <summary>
@@ -199,13 +199,11 @@ namespace MelneNo
                     do
                     {
                         if(Global.Eng_debug_flag) Console.WriteLine("############### Set [ " + (times + 1).ToString() + " ] CalibrationMode - Start ###############");
-                        str_data = "";
                         str_data = driver.SendData_CalibrationMode(Global.COMportAddress, 250000, times + 1 , 3);
                         if(Global.Eng_debug_flag) Console.WriteLine("############### Set [ " + (times + 1).ToString() + " ] CalibrationMode - End ###############");
                         Thread.Sleep(200);
 
                         if(Global.Eng_debug_flag) Console.WriteLine("############### Get [ " + (times + 1).ToString() + " ] CalibrationMode - Start ###############");
-                        str_data = "";
                         str_data = driver.GetData_CalibrationMode(Global.COMportAddress, 250000, times + 1);
                         if(Global.Eng_debug_flag) Console.WriteLine("############### Get [ " + (times + 1).ToString() + " ] CalibrationMode [" + str_data + "] - End ###############");
                         try_count++;
@@ -239,14 +237,14 @@ namespace MelneNo
                                         // order they are sent, so the local CRC covers exactly
                                         // what was written.
                                         byte[] Update_Buffer_CRC_16 = new byte[temp.Length * 16];
-                                        int ttt = 0;
+                                        int buf_index = 0;
                                         for (int tc = 0; tc < 16; tc++)
                                         {
                                             for(int p=0;p<temp.Length;p++)
                                             {
                                                 temp[p] = _buf_EEPROM_LUX[tc, p];
-                                                Update_Buffer_CRC_16[ttt] = temp[p];
-                                                ttt++;
+                                                Update_Buffer_CRC_16[buf_index] = temp[p];
+                                                buf_index++;
 
                                             }
                                             if (Global.Eng_debug_flag) Console.Write(tc.ToString() + ". ");
@@ -309,8 +307,6 @@ namespace MelneNo
                                     for (int tc = 0; tc < _buf_EEPROM.GetLength(0); tc++)
                                     {
                                         err_count2 = 0;
-                                        err_msg = null;
-                                        str_data = "";
                                         byte[] temp = new byte[_buf_EEPROM.GetLength(1)];
                                         for (int col = 0; col < _buf_EEPROM.GetLength(1); col++)
                                         {
@@ -427,7 +423,6 @@ namespace MelneNo
                                     if (write_done && Global.EEPROM_Version != "")
                                     {
                                         try_count = 0;
-                                        str_data = "";
                                         DateTime Write_Day = DateTime.Now;
                                         // The day string is fixed once before the retries, so
                                         // every attempt writes and expects the same text even if
@@ -436,11 +431,9 @@ namespace MelneNo
                                         string Select_Day = Write_Day.ToString("yyyy_MM_dd");
                                         do
                                         {
-                                            str_data = "";
                                             // The save reply is thrown away. Only the read-back
                                             // decides, with up to three attempts.
                                             str_data = driver.SendData_SaveEEPROM_version(Global.COMportAddress, 250000, times + 1, Global.EEPROM_Version, Select_Day);
-                                            str_data = "";
                                             str_data = driver.SendData_ReadEEPROM_version(Global.COMportAddress, 250000, times + 1, false);
 
                                             if(Global.Eng_debug_flag) Console.WriteLine("[" + (times + 1) + "] --> Write EEPROM Version ] , Count [" + try_count + "] ==> Send[" + Global.EEPROM_Version + "_" + Select_Day + "] , Get[" + str_data + "]");
@@ -480,7 +473,6 @@ namespace MelneNo
                                                 k++;
                                             }
 
-                                            str_data = "";
                                             // The reply is trimmed, so a whitespace-only reply
                                             // counts as no reply and is retried, up to five sends
                                             // per row.
@@ -508,14 +500,11 @@ namespace MelneNo
                                     if (write_done && Global.EEPROM_Version_KP != "")
                                     {
                                         try_count = 0;
-                                        str_data = "";
                                         DateTime Write_Day = DateTime.Now;
                                         string Select_Day = Write_Day.ToString("yyyy_MM_dd");
                                         do
                                         {
-                                            str_data = "";
                                             str_data = driver.SendData_SaveEEPROM_version(Global.COMportAddress, 250000, times + 1, Global.EEPROM_Version_KP, Select_Day);//ag102
-                                            str_data = "";
                                             str_data = driver.SendData_ReadEEPROM_version(Global.COMportAddress, 250000, times + 1, false);
 
                                             bw_Upgrade_EEPROM.ReportProgress(progressBar_cnt++);
@@ -543,13 +532,11 @@ namespace MelneNo
                         do
                         {
                             if (Global.Eng_debug_flag) Console.WriteLine("############### Set [ " + (times + 1).ToString() + " ] CalibrationMode - Start ###############");
-                            str_data = ""; 
                             str_data = driver.SendData_CalibrationMode(Global.COMportAddress, 250000, times + 1 , 1);
                             if (Global.Eng_debug_flag) Console.WriteLine("############### Set [ " + (times + 1).ToString() + " ] CalibrationMode - End ###############");
                             Thread.Sleep(200);
 
                             if (Global.Eng_debug_flag) Console.WriteLine("############### Get [ " + (times + 1).ToString() + " ] CalibrationMode - Start ###############");
-                            str_data = ""; 
                             str_data = driver.GetData_CalibrationMode(Global.COMportAddress, 250000, times + 1);
                             if (Global.Eng_debug_flag) Console.WriteLine("############### Get [ " + (times + 1).ToString() + " ] CalibrationMode [" + str_data + "] - End ###############");
                             try_count++;
@@ -674,7 +661,7 @@ namespace MelneNo
                     // left unchanged.
                     Global.COMportAddress = kvp.Value.Serial_Port;
 
-                    Product temp = new Product();
+                    Product temp;
 
                     if (Global.dictionary_COM.TryGetValue(Global.COMportAddress, out temp))
                     {
@@ -705,16 +692,16 @@ namespace MelneNo
             {
                 // pooling=False makes every check open a new physical connection, so an earlier
                 // success cannot hide a server that has since become unreachable.
-                string connetStr = string.Format("User ID=" + SQL_UserName + "; Password=" + SQL_UserPassword + "; Trusted_Connection=False;Server=" + SQL_Server + ";Data Source=" + SQL_Data_Source + ";Initial Catalog=" + SQL_DBName + ";pooling=False");
+                string connectStr = "User ID=" + SQL_UserName + "; Password=" + SQL_UserPassword + "; Trusted_Connection=False;Server=" + SQL_Server + ";Data Source=" + SQL_Data_Source + ";Initial Catalog=" + SQL_DBName + ";pooling=False";
 
-                SqlConnection myConnect2 = new SqlConnection();
-                myConnect2.ConnectionString = connetStr;
+                SqlConnection myConnect = new SqlConnection();
+                myConnect.ConnectionString = connectStr;
 
-                if (myConnect2.State == ConnectionState.Open) myConnect2.Close();
-                myConnect2.Open();
-                if (myConnect2.State == System.Data.ConnectionState.Open)
+                if (myConnect.State == ConnectionState.Open) myConnect.Close();
+                myConnect.Open();
+                if (myConnect.State == System.Data.ConnectionState.Open)
                 {
-                    myConnect2.Close();
+                    myConnect.Close();
                     flag = true;
                     if(Global.Eng_debug_flag) Console.WriteLine("Check_SQL_Connect => [ OK ]");
                     Global.Log += "Check_SQL_Connect => [ OK ]" + Environment.NewLine;
@@ -754,10 +741,10 @@ namespace MelneNo
                 string input;
                 while ((input = sr.ReadLine()) != null)
                 {
-                    if (Global.Eng_debug_flag) Console.WriteLine(input.ToString());
+                    if (Global.Eng_debug_flag) Console.WriteLine(input);
                     // Only a match at the very start of the line counts. The first such line
                     // decides, and the rest of the file is not read.
-                    if (input.ToString().IndexOf("Engineer_Mode=1") == 0)
+                    if (input.IndexOf("Engineer_Mode=1") == 0)
                     {
                         if (Check_SQL_Connect())
                         {
@@ -793,7 +780,7 @@ namespace MelneNo
                 Global.Log += "Get Mode : [ User_Mode ]" + Environment.NewLine;
             }
 
-            string[] temp = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).FileVersion.ToString().Split('.');
+            string[] temp = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).FileVersion.Split('.');
             if (Int32.Parse(temp[2]) > 0)
             {
                 label_Pg_Version.Text = "V" + temp[0] + "." + temp[1] +  "." + temp[2];
@@ -806,9 +793,9 @@ namespace MelneNo
             }
 
             // The file description is shown as the program's date text.
-            string ttt = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).FileDescription.ToString();
-            label_Pg_Version_date.Text = "(" + ttt + ")";
-            Global.SW_Program.date = ttt;
+            string description = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).FileDescription;
+            label_Pg_Version_date.Text = "(" + description + ")";
+            Global.SW_Program.date = description;
 
 
 
