@@ -24,9 +24,9 @@ namespace MelneNo
                 if (Mo == null) return string.Empty;
                 return Mo["Version"] as string;
             }
-            catch (System.Exception loc_E )
+            catch (System.Exception ex)
             {
-                Console.WriteLine(loc_E.ToString());
+                Console.WriteLine(ex.ToString());
                 return string.Empty;
             }
 
@@ -47,9 +47,9 @@ namespace MelneNo
                 }
                 return null;
             }
-            catch (System.Exception loc_E)
+            catch (System.Exception ex)
             {
-                Console.WriteLine(loc_E.ToString());
+                Console.WriteLine(ex.ToString());
                 return null;
             }
 
@@ -72,7 +72,6 @@ namespace MelneNo
                     {
                         Graphics graph = this.CreateGraphics();
                         float dpiX = graph.DpiX;
-                        float dpiY = graph.DpiY;
                         dpi = dpiX == 96f ? 100 : dpiX == 120 ? 125 : 150;          
                     }
                     if (Global.Eng_debug_flag) { Console.WriteLine("Windows Version [ " + Global.r_systemName + " ] ==> { " + V[0] + " }  , dpi:" + dpi); }
@@ -136,7 +135,6 @@ namespace MelneNo
             double get_fileVers = 0;
             if (version != "")
             {
-                fileVers = null;
                 fileVers = version.ToUpper().Replace("V", "").Trim().Split('.');
                 if (fileVers != null)
                 {
@@ -172,7 +170,6 @@ namespace MelneNo
             bool flag_check_EEPROM_KP_DB = false;
             bool flag_check_EEPROM_luxcal = false;
             bool flag_check_EEPROM_KP = false;
-            System.Tuple<bool, bool,bool,bool,bool> retuls = null;
  
             // The EEPROM checks run only for lights with drivers. Otherwise every EEPROM check
             // flag stays false, and only firmware can be allowed.
@@ -204,7 +201,6 @@ namespace MelneNo
                         for (int k = 0; k < xP.Count(); k++)
                         {
                             buildin_ee = "_[" + xP[k].Trim() + "]";
-                            preStream = null;
                             preStream = assem.GetManifestResourceStream("MelneNo.Resources.EEPROM." + Global.dictionary_COM[Global.COMportAddress].Product_ArraySN_DB[i] + buildin_ee + ".bin");
                             if (preStream != null)
                             {
@@ -229,7 +225,6 @@ namespace MelneNo
                         for (int k = 0; k < xP.Count(); k++)
                         {
                             buildin_ee = "_[" + xP[k].Trim() + "]";
-                            preStream = null;
                             preStream = assem.GetManifestResourceStream("MelneNo.Resources.EEPROM_KP." + Global.dictionary_COM[Global.COMportAddress].Product_ArraySN_DB[i] + buildin_ee + ".bin");
                             if (preStream != null)
                             {
@@ -240,7 +235,6 @@ namespace MelneNo
                         }
                     }
 
-                    preStream = null;
                     preStream = assem.GetManifestResourceStream("MelneNo.Resources.EEPROM_LUX." + Global.dictionary_COM[Global.COMportAddress].Product_ArraySN_DB[i] + ".bin");
                     if (preStream != null)
                     {
@@ -524,8 +518,7 @@ namespace MelneNo
                 }
             }
 
-            retuls = new System.Tuple<bool, bool,bool, bool,bool>(flag_custom,flag_custom_DB,flag_EEPROM_all_CB, flag_EEPROM_KP_DB, flag_EEPROM_luxcal);
-            return retuls;
+            return new System.Tuple<bool, bool,bool, bool,bool>(flag_custom,flag_custom_DB,flag_EEPROM_all_CB, flag_EEPROM_KP_DB, flag_EEPROM_luxcal);
         }
         /// <summary>
         /// 按下"Update"
@@ -571,7 +564,7 @@ namespace MelneNo
 
                     if (getresult != null)
                     {
-                        cls_universal CS = new cls_universal();
+                        cls_universal cu = new cls_universal();
                         // select_method was cleared above, so here the source depends only on
                         // Update_New_menthod.
                         if (Global.select_method == "" && Global.dictionary_COM[Global.COMportAddress].Update_New_menthod == "Server")
@@ -579,7 +572,7 @@ namespace MelneNo
                             // A '+' in ServerAction is sent as '&'. The reply is expected to be
                             // comma-separated, with the controller entry first and the driver
                             // entry second, each as "name:value".
-                            String returnCode = CS.GetFirmwareVersionFromServer(Global.dictionary_COM[Global.COMportAddress].ServerAction.Replace("+", "&").Trim());
+                            String returnCode = cu.GetFirmwareVersionFromServer(Global.dictionary_COM[Global.COMportAddress].ServerAction.Replace("+", "&").Trim());
                             string[] xP = returnCode.Split(',');
                             // An empty reply, "NA", "Error" or a reply with a single entry shows
                             // the failure screen and stops before anything is flashed.
@@ -593,7 +586,7 @@ namespace MelneNo
                                     string[] yP = xP[0].Split(':');
                                     if (yP.Length == 2)
                                     {
-                                        Global.FW_CB.BinaryData = CS.DownloadFirmwareFromServer(Global.dictionary_COM[Global.COMportAddress].Model_Name, Global.dictionary_COM[Global.COMportAddress].ServerFileName, "CB_" + yP[0].Trim());
+                                        Global.FW_CB.BinaryData = cu.DownloadFirmwareFromServer(Global.dictionary_COM[Global.COMportAddress].Model_Name, Global.dictionary_COM[Global.COMportAddress].ServerFileName, "CB_" + yP[0].Trim());
                                         Global.Firmware firmware_CB = Check_UpdateFile("", Global.FW_CB.FW_Version, Global.FW_CB.BinaryData, Global.dictionary_COM[Global.COMportAddress].FWKeyWord_CB);
                                         // Size and start address are copied only when the check
                                         // result contains a ':'. Otherwise the values already in
@@ -608,7 +601,7 @@ namespace MelneNo
                                     string[] z1 = xP[1].Split(':');
                                     if (z1.Length == 2)
                                     {
-                                        Global.FW_DB.BinaryData = CS.DownloadFirmwareFromServer(Global.dictionary_COM[Global.COMportAddress].Model_Name, Global.dictionary_COM[Global.COMportAddress].ServerFileName, "DB_" + z1[0].Trim());
+                                        Global.FW_DB.BinaryData = cu.DownloadFirmwareFromServer(Global.dictionary_COM[Global.COMportAddress].Model_Name, Global.dictionary_COM[Global.COMportAddress].ServerFileName, "DB_" + z1[0].Trim());
                                         Global.Firmware firmware_DB = Check_UpdateFile("", Global.FW_DB.FW_Version, Global.FW_DB.BinaryData, Global.dictionary_COM[Global.COMportAddress].FWKeyWord_DB);
                                         string[] z2 = firmware_DB.Check_Result.Split(':');
                                         if (z2.Length > 1)
@@ -629,7 +622,6 @@ namespace MelneNo
                         {
                             if (getresult.Item1)
                             {
-                                preStream = null;
                                 preStream = assem.GetManifestResourceStream("MelneNo.Resources.Product." + Global.dictionary_COM[Global.COMportAddress].Model_Name + ".CB.bin");
                                 if (preStream != null)
                                 {
@@ -637,7 +629,6 @@ namespace MelneNo
                                     // of the stream's length.
                                     Global.FW_CB.BinaryData = new byte[preStream.Length];
                                     preStream.Read(Global.FW_CB.BinaryData, 0, Global.FW_CB.BinaryData.Length);
-                                    preStream.Seek(0, System.IO.SeekOrigin.Begin);
                                     preStream.Dispose();
                                     Global.Firmware firmware_CB = Check_UpdateFile("", Global.dictionary_COM[Global.COMportAddress].BuildinVersion_CB, Global.FW_CB.BinaryData, Global.dictionary_COM[Global.COMportAddress].FWKeyWord_CB);
                                     string[] zP = firmware_CB.Check_Result.Split(':');
@@ -650,13 +641,11 @@ namespace MelneNo
                             }
                             if (getresult.Item2)
                             {
-                                preStream = null;
                                 preStream = assem.GetManifestResourceStream("MelneNo.Resources.Product." + Global.dictionary_COM[Global.COMportAddress].Model_Name + ".DB.bin");
                                 if (preStream != null)
                                 {
                                     Global.FW_DB.BinaryData = new byte[preStream.Length];
                                     preStream.Read(Global.FW_DB.BinaryData, 0, Global.FW_DB.BinaryData.Length);
-                                    preStream.Seek(0, System.IO.SeekOrigin.Begin);
                                     preStream.Dispose();
                                     Global.Firmware firmware_DB = Check_UpdateFile("", Global.dictionary_COM[Global.COMportAddress].BuildinVersion_DB, Global.FW_DB.BinaryData, Global.dictionary_COM[Global.COMportAddress].FWKeyWord_DB);
                                     string[] zP = firmware_DB.Check_Result.Split(':');
@@ -721,30 +710,28 @@ namespace MelneNo
 
                     for (int i = 0; i < Global.dictionary_COM[Global.COMportAddress].Driver_Qty; i++)
                     {
-                        preStream = null;
                         preStream = assem.GetManifestResourceStream("MelneNo.Resources.EEPROM." + Global.dictionary_COM[Global.COMportAddress].Product_ArraySN_DB[i] + buildin_ee + ".bin");
                         if (preStream != null)
                         {
                             // Full tables are always 508 rows of 130 bytes. Rows beyond 508 in the
                             // file are ignored. For example, 66040 bytes fill exactly 508 rows.
                             byte[,] rom = new byte[508, 130];
-                            byte[] rom2 = new byte[preStream.Length];
-                            preStream.Read(rom2, 0, rom2.Length);
-                            preStream.Seek(0, System.IO.SeekOrigin.Begin);
+                            byte[] file_data = new byte[preStream.Length];
+                            preStream.Read(file_data, 0, file_data.Length);
                             preStream.Dispose();
 
-                            int cccc = 0;
-                            for (int ii = 0; ii < rom2.Length; ii += 130)
+                            int row = 0;
+                            for (int offset = 0; offset < file_data.Length; offset += 130)
                             {
-                                if (cccc == rom.GetLength(0))
+                                if (row == rom.GetLength(0))
                                 {
                                     break;
                                 }
                                 for (int j = 0; j < 130; j++)
                                 {
-                                    rom[cccc, j] = rom2[ii + j];
+                                    rom[row, j] = file_data[offset + j];
                                 }
-                                cccc++;
+                                row++;
                             }
                             Global._dic_EEPROM.Add(i, rom);
                         }
@@ -769,7 +756,6 @@ namespace MelneNo
                     int column_KP = 34;
                     for (int i = 0; i < Global.dictionary_COM[Global.COMportAddress].Driver_Qty; i++)
                     {
-                        preStream = null;
                         preStream = assem.GetManifestResourceStream("MelneNo.Resources.EEPROM_KP." + Global.dictionary_COM[Global.COMportAddress].Product_ArraySN_DB[i] + buildin_ee + ".bin");
                         if (preStream != null)
                         {
@@ -779,23 +765,22 @@ namespace MelneNo
                             // dropped. For example, 3410 bytes give 100 rows and 10 bytes are
                             // ignored.
                             byte[,] rom = new byte[preStream.Length/ column_KP, column_KP];
-                            byte[] rom2 = new byte[preStream.Length];
-                            preStream.Read(rom2, 0, rom2.Length);
-                            preStream.Seek(0, System.IO.SeekOrigin.Begin);
+                            byte[] file_data = new byte[preStream.Length];
+                            preStream.Read(file_data, 0, file_data.Length);
                             preStream.Dispose();
 
-                            int cccc = 0;
-                            for (int ii = 0; ii < rom2.Length; ii += column_KP)
+                            int row = 0;
+                            for (int offset = 0; offset < file_data.Length; offset += column_KP)
                             {
-                                if (cccc == rom.GetLength(0))
+                                if (row == rom.GetLength(0))
                                 {
                                     break;
                                 }
                                 for (int j = 0; j < column_KP; j++)
                                 {
-                                    rom[cccc, j] = rom2[ii + j];
+                                    rom[row, j] = file_data[offset + j];
                                 }
-                                cccc++;
+                                row++;
                             }
                             Global._dic_EEPROM_KP.Add(i, rom);
                         }
@@ -818,7 +803,6 @@ namespace MelneNo
                     int column_LUX = 12;
                     for (int i = 0; i < Global.dictionary_COM[Global.COMportAddress].Driver_Qty; i++)
                     {
-                        preStream = null;
                         // LUX file names have no version suffix.
                         preStream = assem.GetManifestResourceStream("MelneNo.Resources.EEPROM_LUX." + Global.dictionary_COM[Global.COMportAddress].Product_ArraySN_DB[i] + ".bin");
                         if (preStream != null)
@@ -827,23 +811,22 @@ namespace MelneNo
                             // LUX rows are 12 bytes. A trailing partial row is dropped in the same
                             // way as for KP.
                             byte[,] rom = new byte[preStream.Length / column_LUX, column_LUX];
-                            byte[] rom2 = new byte[preStream.Length];
-                            preStream.Read(rom2, 0, rom2.Length);
-                            preStream.Seek(0, System.IO.SeekOrigin.Begin);
+                            byte[] file_data = new byte[preStream.Length];
+                            preStream.Read(file_data, 0, file_data.Length);
                             preStream.Dispose();
 
-                            int cccc = 0;
-                            for (int ii = 0; ii < rom2.Length; ii += column_LUX)
+                            int row = 0;
+                            for (int offset = 0; offset < file_data.Length; offset += column_LUX)
                             {
-                                if (cccc == rom.GetLength(0))
+                                if (row == rom.GetLength(0))
                                 {
                                     break;
                                 }
                                 for (int j = 0; j < column_LUX; j++)
                                 {
-                                    rom[cccc, j] = rom2[ii + j];
+                                    rom[row, j] = file_data[offset + j];
                                 }
-                                cccc++;
+                                row++;
                             }
                             Global._dic_EEPROM_LUX.Add(i, rom);
                         }
@@ -863,7 +846,7 @@ namespace MelneNo
 
             Global.OK_flag = false;
             progBarPlus_FW_Update.Value = 0;
-            int check_x = 10;
+            int progress_max = 10;
             if (Global.FW_CB.BinaryData != null)
             {
                 if (Global.FW_CB.BinaryData.Length != 0)
@@ -874,7 +857,7 @@ namespace MelneNo
                     // floor 48 with remainder 848, so 49 pages. Convert.ToInt16 throws an
                     // OverflowException once the floor passes 32767, so images must stay under 32
                     // MiB.
-                    int Pages_flashFloor = Convert.ToInt16(Math.Floor((double)(Global.FW_CB.FirmwareFileSize / 1024f)));
+                    int Pages_flashFloor = Convert.ToInt16(Math.Floor(Global.FW_CB.FirmwareFileSize / 1024f));
                     int MOD_flash = Global.FW_CB.FirmwareFileSize % 1024;
                     if (MOD_flash == 0)
                     {
@@ -884,7 +867,7 @@ namespace MelneNo
                     {
                         Pages_flash = Pages_flashFloor + 1;
                     }
-                    check_x = check_x + Pages_flash;
+                    progress_max = progress_max + Pages_flash;
                 }
             }
             if (Global.FW_DB.BinaryData != null)
@@ -895,23 +878,23 @@ namespace MelneNo
                     // same run, it adds a further 10 for a single driver or 50 for several.
                     // Example: a 49-page controller image, a 20480-byte driver image (20 pages)
                     // and 3 drivers give 10 + 49 + 25 + 50 + 20×3 + 10 = 204.
-                    check_x = check_x + 25;
+                    progress_max = progress_max + 25;
                     if (Global.FW_CB.BinaryData != null)
                     {
                         if (Global.FW_CB.BinaryData.Length != 0)
                         {
                             if (Global.dictionary_COM[Global.COMportAddress].Driver_Qty == 1)
                             {
-                                check_x = check_x + 10;
+                                progress_max = progress_max + 10;
                             }
                             else if (Global.dictionary_COM[Global.COMportAddress].Driver_Qty > 1)
                             {
-                                check_x = check_x + 50;
+                                progress_max = progress_max + 50;
                             }
                         }
                     }
                     int Pages_flash = 0;
-                    int Pages_flashFloor = Convert.ToInt16(Math.Floor((double)(Global.FW_DB.FirmwareFileSize / 1024f)));
+                    int Pages_flashFloor = Convert.ToInt16(Math.Floor(Global.FW_DB.FirmwareFileSize / 1024f));
                     int MOD_flash = Global.FW_DB.FirmwareFileSize % 1024;
                     if (MOD_flash == 0)
                     {
@@ -924,14 +907,14 @@ namespace MelneNo
 
                     if (Global.dictionary_COM[Global.COMportAddress].Driver_Qty == 1)
                     {
-                        check_x = check_x + Pages_flash;
+                        progress_max = progress_max + Pages_flash;
                     }
                     else if (Global.dictionary_COM[Global.COMportAddress].Driver_Qty > 1)
                     {
                         // With several drivers, the driver image is counted once per driver, plus
                         // 10 extra steps.
-                        check_x = check_x + (Pages_flash * Global.dictionary_COM[Global.COMportAddress].Driver_Qty);
-                        check_x = check_x + 10;
+                        progress_max = progress_max + (Pages_flash * Global.dictionary_COM[Global.COMportAddress].Driver_Qty);
+                        progress_max = progress_max + 10;
                     }
                     
                 }
@@ -942,27 +925,27 @@ namespace MelneNo
             // one of them is ever counted.
             if (Global._dic_EEPROM_LUX != null)
             {
-                foreach (KeyValuePair<int, byte[,]> kpp in Global._dic_EEPROM_LUX)
+                foreach (KeyValuePair<int, byte[,]> kvp in Global._dic_EEPROM_LUX)
                 {
-                    check_x = check_x + kpp.Value.GetLength(0) + 40;
+                    progress_max = progress_max + kvp.Value.GetLength(0) + 40;
                 }
             }
             if (Global.EEPROM_Flag == 1 && Global._dic_EEPROM != null)
             {
-                foreach (KeyValuePair<int, byte[,]> kpp in Global._dic_EEPROM)
+                foreach (KeyValuePair<int, byte[,]> kvp in Global._dic_EEPROM)
                 {
-                    check_x = check_x + kpp.Value.GetLength(0) + 30;
+                    progress_max = progress_max + kvp.Value.GetLength(0) + 30;
                 }
             }
             else if (Global.EEPROM_Flag == 1 && Global._dic_EEPROM_KP != null)
             {
-                foreach (KeyValuePair<int, byte[,]> kpp in Global._dic_EEPROM_KP)
+                foreach (KeyValuePair<int, byte[,]> kvp in Global._dic_EEPROM_KP)
                 {
-                    check_x = check_x + kpp.Value.GetLength(0) + 40;
+                    progress_max = progress_max + kvp.Value.GetLength(0) + 40;
                 }
             }
 
-            progBarPlus_FW_Update.Max = check_x;
+            progBarPlus_FW_Update.Max = progress_max;
 
             if (Global.select_method == "")
                 Load_UI("FW Update ?", false);
